@@ -146,6 +146,13 @@ namespace VoxelTerrain
                 else { _partsView = false; Say("Parts view: no plain shader found in this build"); }
             }
             if (_revertKey.Value.IsDown()) { Revert(ZoneSystem.GetZone(player.transform.position)); }
+            // Home voxelizes the zone you stand in, Shift+Home switches world mode; like the
+            // revert key they work without developer mode.
+            if (Input.GetKeyDown(KeyCode.Home))
+            {
+                if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) { ToggleWorldMode(); }
+                else { Voxelize(ZoneSystem.GetZone(player.transform.position)); }
+            }
             Lap(8);
             UpdateRestore(Utils.GetMainCamera() != null ? Utils.GetMainCamera().transform.position : player.transform.position);
             Lap(7);
@@ -183,6 +190,480 @@ namespace VoxelTerrain
             Lap(11);   // the scan above is neither main part below: name its share
             UpdateZones(c != null ? c.transform.position : player.transform.position);
             ReportLaps();
+        }
+
+        // ------------------------------------------------------------ profile ---
+
+        private long _lapAllocMark;
+        private int _lapFrameNo = -1;
+        private int _lapFrames;
+        private int _lapGcCount;
+        private double _lapWorstTotal;
+        private double _lapWorstNoGcTotal;
+        private float _lapPeriodStart = -1f;
+        private float _nextRegenSnap;
+        private readonly double[] _scanPeriodMs = new double[5];
+        private readonly int[] _scanPeriodN = new int[5];
+
+        // -1 starts a stretch; k >= 0 charges the time and this thread's allocation since the
+        // last mark to slot k of LapNames.
+        private void Lap(int k)
+        {
+            long alloc = GC.GetAllocatedBytesForCurrentThread();
+            // The first mark of a frame drops the last frame's slots, whether or not
+            // ReportLaps took them (Update can return before it).
+            if (Time.frameCount != _lapFrameNo)
+            {
+                _lapFrameNo = Time.frameCount;
+                Array.Clear(_lapFrame, 0, _lapFrame.Length);
+            }
+            if (k >= 0)
+            {
+                _lapFrame[k] += _lapWatch.Elapsed.TotalMilliseconds;
+                _lapAlloc[k] += alloc - _lapAllocMark;
+            }
+            _lapAllocMark = alloc;
+            _lapWatch.Restart();
+        }
+
+        // End of frame. Every scan period the vanilla regeneration count is taken (the scan waits
+        // one pass while vanilla is still regenerating). In developer mode the frame's laps are
+        // summed, the worst frames (with and without a GC) kept, and every 10 s a profile line
+        // is logged.
+        private void ReportLaps()
+        {
+            float now = Time.unscaledTime;
+            if (now >= _nextRegenSnap)
+            {
+                _nextRegenSnap = now + 0.5f;
+                VanillaRegensLast = VanillaRegens;
+                VanillaRegens = 0;
+            }
+            if (!_devMode.Value)
+            {
+                _lapPeriodStart = -1f;
+                ClearStageTimes();
+                return;
+            }
+            if (_lapPeriodStart < 0f) { StartProfilePeriod(now); }
+            double total = 0.0;
+            for (int k = 0; k < _lapFrame.Length; k++)
+            {
+                total += _lapFrame[k];
+                _lapSum[k] += _lapFrame[k];
+            }
+            _lapFrames++;
+            for (int k = 0; k < _scanMs.Length; k++)
+            {
+                _scanPeriodMs[k] += _scanMs[k];
+                _scanPeriodN[k] += _scanN[k];
+            }
+            int gcs = GC.CollectionCount(0);
+            bool gc = gcs != _lapGcCount;
+            _lapGcCount = gcs;
+            // The texts are only built for a new worst frame, not every frame.
+            if (total > _lapWorstTotal)
+            {
+                _lapWorstTotal = total;
+                Array.Copy(_lapFrame, _lapWorst, _lapFrame.Length);
+                _worstMeshing = MeshingText();
+                _worstScan = StageText(ScanNames, _scanMs, _scanN);
+                _worstAttach = AttachText();
+            }
+            if (!gc && total > _lapWorstNoGcTotal)
+            {
+                _lapWorstNoGcTotal = total;
+                Array.Copy(_lapFrame, _lapWorstNoGc, _lapFrame.Length);
+                _worstNoGcMeshing = MeshingText();
+                _worstNoGcScan = StageText(ScanNames, _scanMs, _scanN);
+                _worstNoGcAttach = AttachText();
+            }
+            ClearStageTimes();
+            if (now - _lapPeriodStart < 10f) { return; }
+            Log.LogInfo(ProfileLine(now - _lapPeriodStart));
+            StartProfilePeriod(now);
+        }
+
+        // The scan and upkeep stage timers hold one frame.
+        private static void ClearStageTimes()
+        {
+            Array.Clear(_scanMs, 0, _scanMs.Length);
+            Array.Clear(_scanN, 0, _scanN.Length);
+            Array.Clear(_attachMs, 0, _attachMs.Length);
+            Array.Clear(_attachN, 0, _attachN.Length);
+        }
+
+        private void StartProfilePeriod(float now)
+        {
+            _lapPeriodStart = now;
+            _lapFrames = 0;
+            _lapWorstTotal = _lapWorstNoGcTotal = 0.0;
+            Array.Clear(_lapSum, 0, _lapSum.Length);
+            Array.Clear(_lapAlloc, 0, _lapAlloc.Length);
+            Array.Clear(_lapWorst, 0, _lapWorst.Length);
+            Array.Clear(_lapWorstNoGc, 0, _lapWorstNoGc.Length);
+            Array.Clear(_scanPeriodMs, 0, _scanPeriodMs.Length);
+            Array.Clear(_scanPeriodN, 0, _scanPeriodN.Length);
+            _worstMeshing = _worstNoGcMeshing = _worstScan = _worstNoGcScan = _worstAttach = _worstNoGcAttach = "";
+            _createDeferred = 0;
+            _visSkipped = 0;
+            _rescues = 0;
+            _meshesSkipped = 0;
+            _restored = 0;
+        }
+
+        private static string MeshingText()
+        {
+            return $"upload {VoxelZone.ProfUpload:0.0} ms ({VoxelZone.ProfUploads}), colliders {VoxelZone.ProfCollider:0.0} ms ({VoxelZone.ProfColliders}), "
+                + $"job starts {VoxelZone.ProfStart:0.0} ms, ensure {VoxelZone.ProfEnsure:0.0} ms";
+        }
+
+        private static string StageText(string[] names, double[] ms, int[] n)
+        {
+            StringBuilder b = new StringBuilder();
+            for (int i = 0; i < names.Length; i++)
+            {
+                if (n[i] > 0) { b.Append($"{n[i]} {names[i]} {ms[i]:0.0} ms, "); }
+            }
+            return b.Length > 0 ? b.ToString().TrimEnd(',', ' ') : "-";
+        }
+
+        private static string SlotText(double[] slots)
+        {
+            StringBuilder b = new StringBuilder();
+            for (int k = 0; k < slots.Length; k++)
+            {
+                // Slots under 0.1 ms are left out of the worst-frame breakdown.
+                if (slots[k] >= 0.1) { b.Append($"{LapNames[k]} {slots[k]:0.0}, "); }
+            }
+            return b.ToString().TrimEnd(',', ' ');
+        }
+
+        private string ProfileLine(float seconds)
+        {
+            const double mb = 1024.0 * 1024.0;
+            int frames = Mathf.Max(1, _lapFrames);
+            StringBuilder b = new StringBuilder();
+            b.Append($"Profile {seconds:0} s, {_lapFrames} frames; ms per frame (KB):");
+            for (int k = 0; k < LapNames.Length; k++)
+            {
+                if (_lapSum[k] > 0.0) { b.Append($" {LapNames[k]} {_lapSum[k] / frames:0.00} ({_lapAlloc[k] / 1024 / frames}),"); }
+            }
+            b.Append($" worst frame {_lapWorstTotal:0.0} ms [{SlotText(_lapWorst)}], meshing {_worstMeshing}, scan {_worstScan}, upkeep {(_worstAttach.Length > 0 ? _worstAttach : "-")}");
+            b.Append($"; worst without GC {_lapWorstNoGcTotal:0.0} ms [{SlotText(_lapWorstNoGc)}], meshing {_worstNoGcMeshing}, scan {_worstNoGcScan}, upkeep {(_worstNoGcAttach.Length > 0 ? _worstNoGcAttach : "-")}");
+            b.Append($"; zones {_zones.Count} ({FarZones()} far, {_warm.Count} warm), culled chunks {CulledTotal()}, merged {MergedTotal()} in {NodesTotal()} nodes");
+            b.Append($"; scan stages {StageText(ScanNames, _scanPeriodMs, _scanPeriodN)}");
+            b.Append($"; creates deferred {_createDeferred}, visibility frames skipped {_visSkipped}, rescues {_rescues}, game meshes skipped {_meshesSkipped}, restored {_restored}, vanilla regenerations {VanillaRegensLast}");
+            b.Append($"; packed meshes {PackedMesh.Allocated / mb:0.0} MB, pool hits {PackedMesh.PoolHits} misses {PackedMesh.PoolMisses}, "
+                + $"worker alloc {PackedMesh.ThreadAlloc[0] / mb:0.0}/{PackedMesh.ThreadAlloc[1] / mb:0.0}/{PackedMesh.ThreadAlloc[2] / mb:0.0} MB");
+            long dropped = ArrayPool<PackedMesh.Vertex>.DroppedBytes + ArrayPool<ushort>.DroppedBytes
+                           + ArrayPool<int>.DroppedBytes + ArrayPool<float>.DroppedBytes;
+            b.Append($"; array pool {PoolBudget.Kept / mb:0.0} MB kept (vertices {ArrayPool<PackedMesh.Vertex>.KeptBytes / mb:0.0}), "
+                + $"{dropped / mb:0.0} MB dropped, vertex misses {ArrayPool<PackedMesh.Vertex>.TopMisses(3)}");
+            b.Append($"; ground contacts {GroundContacts.Count}, told {GroundContacts.Told}, checked {GroundContacts.Checked}; {TarFix.Status()}");
+            return b.ToString();
+        }
+
+        // ------------------------------------------------------ messages, parts view ---
+
+        // A message for the player, also logged.
+        private void Say(string text)
+        {
+            if (MessageHud.instance != null) { MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, text); }
+            Log.LogInfo(text);
+        }
+
+        private Material[] _partsMats;
+
+        // Flat colours for the parts view: surface green, walls red, soil blue (the order of
+        // SetPartsView). Made once; null when no plain shader exists.
+        private Material[] PartsViewMaterials()
+        {
+            if (_partsMats != null) { return _partsMats; }
+            Shader plain = Shader.Find("Unlit/Color");
+            if (plain == null) { plain = Shader.Find("Standard"); }
+            if (plain == null) { return null; }
+            _partsMats = new[]
+            {
+                FlatMaterial(plain, "surface", new Color(0.1f, 0.8f, 0.1f, 1f)),
+                FlatMaterial(plain, "walls", new Color(0.85f, 0.1f, 0.1f, 1f)),
+                FlatMaterial(plain, "soil", new Color(0.1f, 0.2f, 0.9f, 1f)),
+            };
+            return _partsMats;
+        }
+
+        private static Material FlatMaterial(Shader shader, string part, Color color)
+        {
+            return new Material(shader) { name = "VoxelTerrain parts view " + part, color = color };
+        }
+
+        // ------------------------------------------------------------ self check ---
+
+        // Every 2 s: the own-ground comparisons whose game heightmap has built by now, the water
+        // diagnostic around the player, and the tar debug log, all following developer mode.
+        private void SelfCheck(Vector3 playerPos)
+        {
+            TarFix.DebugLog = _devMode.Value;
+            for (int i = _ownCheck.Count - 1; i >= 0; i--)
+            {
+                (Vector2s id, Heightmap hm) = _ownCheck[i];
+                if (hm == null) { _ownCheck.RemoveAt(i); continue; }   // unloaded before it built
+                // Built = the game has filled all (width+1)^2 heights.
+                List<float> heights = _hmHeights(hm);
+                if (heights == null || heights.Count != (hm.m_width + 1) * (hm.m_width + 1)) { continue; }
+                _ownCheck.RemoveAt(i);
+                CheckOwnGround(id, hm);
+            }
+            if (_devMode.Value) { WaterDiag(playerPos); }
+        }
+
+        // ------------------------------------------------------------- rescue ---
+
+        // Items that fell through the voxel ground (below its grid, or into the rock) are put
+        // back on top, like characters in UnderWorldPrefix. An item that keeps falling is given
+        // up after a few tries.
+        private void RescueFallen()
+        {
+            List<ItemDrop> items = _itemDrops();
+            if (items == null || items.Count == 0 || _zones.Count == 0) { return; }
+            // Instance ids of items long gone are not tracked one by one: the counts start over.
+            if (_rescuedTimes.Count > 256) { _rescuedTimes.Clear(); }
+            foreach (ItemDrop item in items)
+            {
+                if (item == null) { continue; }
+                Vector3 pos = item.transform.position;
+                foreach (VoxelZone z in _zones.Values)
+                {
+                    if (!z.Ready || !z.Contains(new Vector3(pos.x, z.Origin.y + 1f, pos.z))) { continue; }
+                    float rescue = float.NaN;
+                    if (pos.y < z.Origin.y + 0.5f)
+                    {
+                        float top = z.TopAt(pos);
+                        if (!float.IsNaN(top)) { rescue = top + 0.3f; }
+                    }
+                    else if (z.DensityAt(pos) > 0.15f)
+                    {
+                        rescue = z.FreeSpaceAbove(pos, 30f);
+                        if (float.IsNaN(rescue))
+                        {
+                            float top = z.TopAt(pos);
+                            if (!float.IsNaN(top)) { rescue = top + 0.3f; }
+                        }
+                    }
+                    if (!float.IsNaN(rescue))
+                    {
+                        int id = item.GetInstanceID();
+                        _rescuedTimes.TryGetValue(id, out int times);
+                        if (times < 5)
+                        {
+                            _rescuedTimes[id] = times + 1;
+                            Vector3 fixedPos = new Vector3(pos.x, rescue, pos.z);
+                            item.transform.position = fixedPos;
+                            Rigidbody rb = item.GetComponent<Rigidbody>();
+                            if (rb != null) { rb.position = fixedPos; rb.linearVelocity = Vector3.zero; }
+                            _rescues++;
+                            if (times == 4) { Log.LogInfo($"Item {item.name} keeps falling through zone {z.Zone.x},{z.Zone.y}: left where it is"); }
+                        }
+                    }
+                    break;   // only the first zone that holds the point
+                }
+            }
+        }
+
+        // ------------------------------------------------------- spawn and teleport holds ---
+
+        private const float SpawnHoldLimit = 30f;
+        private const float LoadingHoldLimit = 30f;
+        private Player _spawnPlayer;
+        private bool _spawnHolding;
+        private Vector3 _spawnHoldPos;
+        private float _loadingHoldStart;
+
+        // A player that has just appeared (start or respawn) is held where it appeared while
+        // the voxel ground there is not ready, so it neither falls nor is moved to the game's
+        // surface.
+        private void UpdateSpawnHold(Player player)
+        {
+            if (player != _spawnPlayer)
+            {
+                _spawnPlayer = player;
+                _spawnHolding = true;
+                _spawnHoldPos = player.transform.position;
+            }
+            if (!HoldSpawn(_spawnHoldPos)) { return; }
+            player.transform.position = _spawnHoldPos;
+            Rigidbody rb = _body(player);
+            if (rb != null) { rb.position = _spawnHoldPos; rb.linearVelocity = Vector3.zero; }
+        }
+
+        // Whether the local player is still held: the zone at pos should be voxel but is not
+        // ready, and the wait (shared with the spawn-point search) has not run out.
+        private bool HoldSpawn(Vector3 pos)
+        {
+            if (!_spawnHolding) { return false; }
+            if (ShouldBeVoxel(pos))
+            {
+                if (_spawnWaitStart < 0f) { _spawnWaitStart = Time.unscaledTime; }
+                if (Time.unscaledTime - _spawnWaitStart <= SpawnHoldLimit) { return true; }
+                Log.LogWarning($"Spawn hold: the voxel ground at {pos} is not ready after {SpawnHoldLimit:0} s, letting go");
+            }
+            // Over: the next spawn times its own wait.
+            _spawnHolding = false;
+            _spawnWaitStart = -1f;
+            return false;
+        }
+
+        // A teleport keeps the game's loading state (IsTeleportingPostfix) from its start until
+        // the voxel zones around the arrival point are built, with a time limit.
+        private void UpdateLoadingHold(Player player)
+        {
+            bool teleporting = _teleportingRef(player);
+            if (teleporting && !_wasTeleporting)
+            {
+                LoadingHold = true;
+                _loadingHoldStart = Time.unscaledTime;
+                _nextScan = 0f;
+            }
+            _wasTeleporting = teleporting;
+            // The game is still moving the player: nothing to wait for yet.
+            if (!LoadingHold || teleporting) { return; }
+            Vector3 pos = player.transform.position;
+            bool timedOut = Time.unscaledTime - _loadingHoldStart > LoadingHoldLimit;
+            if (!timedOut && !AreaBuilt(pos)) { return; }
+            LoadingHold = false;
+            if (timedOut) { Log.LogWarning($"Teleport: the voxel ground at {pos} was not built after {LoadingHoldLimit:0} s"); }
+            else { Log.LogInfo($"Teleport: voxel ground around {pos} built in {Time.unscaledTime - _loadingHoldStart:0.0} s"); }
+        }
+
+        // Whether every zone of the 3 x 3 around pos that the scan would build as voxel is ready
+        // (built, colliders in). A client without the host's zone list cannot tell yet.
+        private bool AreaBuilt(Vector3 pos)
+        {
+            if (_remote && !_indexReceived) { return false; }
+            Vector2s center = ZoneSystem.GetZone(pos);
+            for (int dy = -1; dy <= 1; dy++)
+            {
+                for (int dx = -1; dx <= 1; dx++)
+                {
+                    Vector2s id = new Vector2s(center.x + dx, center.y + dy);
+                    bool wanted = (_saved.Contains(id) && Flat(ZoneSystem.GetZonePos(id) - pos) <= _loadDistance.Value)
+                                  || (_worldMode && EdgeDistance(id, pos) <= _activeDistance.Value);
+                    if (!wanted || !CanBuildFrom(id, pos)) { continue; }
+                    if (!_zones.TryGetValue(id, out VoxelZone z) || !z.Ready) { return false; }
+                }
+            }
+            return true;
+        }
+
+        // ------------------------------------------------------------ dig notices ---
+
+        private static readonly Action<WearNTear> _updateSupport =
+            AccessTools.MethodDelegate<Action<WearNTear>>(AccessTools.Method(typeof(WearNTear), "UpdateSupport"));
+        private readonly Dictionary<WearNTear, float> _heldSince = new Dictionary<WearNTear, float>();
+
+        // Pieces held on dug ground (HoldWearPrefix) are let go once the ground under them is
+        // whole again - their zone ready with no mesh or collider work left - or after 10 s, and
+        // told once, by updating their support against the new colliders.
+        private void ReleaseHeld()
+        {
+            if (_held.Count == 0) { if (_heldSince.Count > 0) { _heldSince.Clear(); } return; }
+            float now = Time.unscaledTime;
+            _release.Clear();
+            foreach (WearNTear piece in _held)
+            {
+                if (piece == null) { _release.Add(piece); continue; }
+                if (!_heldSince.TryGetValue(piece, out float since)) { _heldSince[piece] = since = now; }
+                Vector2s id = ZoneSystem.GetZone(piece.transform.position);
+                // Not in the pass that first sees it: the zone gets a frame to take the dig up.
+                bool settled = now > since && _zones.TryGetValue(id, out VoxelZone z) && z.Ready && !z.HasMeshWork;
+                if (settled || now - since > 10f) { _release.Add(piece); }
+            }
+            foreach (WearNTear piece in _release)
+            {
+                _held.Remove(piece);
+                _heldSince.Remove(piece);
+                if (piece != null) { _updateSupport(piece); }
+            }
+            _release.Clear();
+        }
+
+        // --------------------------------------------------------- margin syncs ---
+
+        private readonly HashSet<VoxelZone> _synced = new HashSet<VoxelZone>();
+
+        // A zone new under its id (created, or back from the warm cache) takes the edits of its
+        // loaded neighbours that reach over the shared border and that it does not have yet,
+        // so both sides of the border show the same digs.
+        private void SyncNewZones()
+        {
+            foreach (VoxelZone zone in _zones.Values)
+            {
+                if (!_synced.Add(zone)) { continue; }
+                long t0 = ScanT();
+                _nb.Clear();
+                for (int dy = -1; dy <= 1; dy++)
+                {
+                    for (int dx = -1; dx <= 1; dx++)
+                    {
+                        if ((dx != 0 || dy != 0)
+                            && _zones.TryGetValue(new Vector2s(zone.Zone.x + dx, zone.Zone.y + dy), out VoxelZone n))
+                        {
+                            _nb.Add(n);
+                        }
+                    }
+                }
+                HashSet<string> have = null;
+                foreach (VoxelZone n in _nb)
+                {
+                    foreach (VoxelEdit e in n.Edits)
+                    {
+                        // The reach Record gives an edit (square strokes reach their corners).
+                        bool square = (e.Kind == 'L' && e.A > 0f) || (e.Kind == 'R' && e.C > 0f);
+                        if (EdgeDistance(zone.Zone, e.P) > e.R * (square ? 1.42f : 1f) + 1f) { continue; }
+                        // Edits are told apart by their saved line, which is exact.
+                        if (have == null)
+                        {
+                            have = new HashSet<string>();
+                            foreach (VoxelEdit own in zone.Edits) { have.Add(own.ToLine()); }
+                        }
+                        if (have.Add(e.ToLine())) { zone.QueueEdit(e); }
+                    }
+                }
+                _nb.Clear();
+                AttachAdd(0, t0);
+            }
+            // Zones gone from the dictionary (parked, dropped, replaced) are synced again when
+            // they come back.
+            if (_synced.Count > _zones.Count)
+            {
+                _synced.RemoveWhere(z => !_zones.TryGetValue(z.Zone, out VoxelZone now) || now != z);
+            }
+        }
+
+        // ------------------------------------------------------------ status line ---
+
+        private string _statusText;
+        private VoxelZone _statusZone;
+        private int _statusDigs = -1;
+        private bool _statusWorldMode;
+
+        // One small line while you stand in a ready voxel zone: the zone, its digs, world mode.
+        private void OnGUI()
+        {
+            if (!_showStatus.Value || _zones.Count == 0) { return; }
+            Player player = Player.m_localPlayer;
+            if (player == null) { return; }
+            Vector2s id = ZoneSystem.GetZone(player.transform.position);
+            if (!_zones.TryGetValue(id, out VoxelZone zone) || !zone.Ready) { return; }
+            // The text is made again only when something in it changed.
+            if (zone != _statusZone || zone.Edits.Count != _statusDigs || _worldMode != _statusWorldMode)
+            {
+                _statusZone = zone;
+                _statusDigs = zone.Edits.Count;
+                _statusWorldMode = _worldMode;
+                _statusText = $"Voxel zone {id.x},{id.y}: {_statusDigs} digs, world mode {(_worldMode ? "on" : "off")}";
+            }
+            GUI.Label(new Rect(10f, 10f, 480f, 22f), _statusText);
         }
 
         // Wait for this frame's ray batch (usually done by now - it ran since

@@ -596,6 +596,74 @@ public sealed partial class Plugin : BaseUnityPlugin
         return true;
     }
 
+    // ---- spawn, teleport and logout: wait for the voxel ground -----------------
+
+    // Set while the game looks for a spawn point, so the ground-height answers
+    // give the floor the player will stand on.
+    private static bool _findingSpawn;
+    // A logout point inside a cave (under a ready zone's top), as it was set.
+    private static Vector3? _caveLogout;
+
+    // While the ground around the player is still being built after a
+    // teleport, the game is told the teleport goes on, so it keeps its loading
+    // state and does not drop the player onto missing ground.
+    private static void IsTeleportingPostfix(ref bool __result)
+    {
+        if (LoadingHold) __result = true;
+    }
+
+    private static void FindSpawnPrefix()
+    {
+        _findingSpawn = true;
+    }
+
+    // A spawn point where a voxel zone should be but is not built yet is "not
+    // found yet": the game asks again on a later frame, until the zone is
+    // ready or the wait runs out.
+    private static void FindSpawnPostfix(ref bool __result, ref Vector3 point, bool usedLogoutPoint)
+    {
+        _findingSpawn = false;
+        Plugin plugin = _self;
+        if (!__result || plugin == null) return;
+        // Back into the cave the player logged out in, not onto the surface
+        // above it.
+        if (usedLogoutPoint && _caveLogout.HasValue && Flat(_caveLogout.Value - point) < 1f)
+            point = _caveLogout.Value;
+        if (!plugin.ShouldBeVoxel(point))
+        {
+            _spawnWaitStart = -1f;
+            return;
+        }
+        // The wait (shared with the spawn hold) starts with the first answer
+        // held back and ends with the first one let through.
+        if (_spawnWaitStart < 0f) _spawnWaitStart = Time.unscaledTime;
+        if (Time.unscaledTime - _spawnWaitStart > SpawnHoldLimit)
+        {
+            // Left run out, so the spawn hold does not wait a second time.
+            Log.LogWarning($"Spawn at {point}: the voxel ground there is not ready after {SpawnHoldLimit:0} s, spawning anyway");
+            return;
+        }
+        plugin.Hurry(point);
+        __result = false;
+    }
+
+    // A logout point in a cave is kept as it was set, so the next spawn puts
+    // the player back there; one on or over the top is the game's business.
+    private static void LogoutPointPostfix(Vector3 point)
+    {
+        Plugin plugin = _self;
+        VoxelZone z = plugin != null ? plugin.ZoneAt(point) : null;
+        float top = z != null ? z.TopAt(point) : float.NaN;
+        // Within a metre under the top is standing on it, not in a cave.
+        if (float.IsNaN(top) || top < point.y + 1f)
+        {
+            _caveLogout = null;
+            return;
+        }
+        _caveLogout = point;
+        Log.LogInfo($"Logout point {point} is in a cave ({top - point.y:0.0} m under the top), kept");
+    }
+
     // ---- ground info: diagnostics on the normal and cleared reads --------------
 
     // Counts the game's own ground answers, skipping the one the voxel probe
@@ -675,6 +743,95 @@ public sealed partial class Plugin : BaseUnityPlugin
         return true;
     }
 
+    // ---- ground height and data: the voxel floor, not the heightmap ------------
+
+    // Set by the height prefix when it answered, so the postfix that Harmony
+    // still runs leaves that answer alone.
+    private static bool _ghAnswered;
+
+    // In a ready zone, the voxel floor at the point: the nearest chunk surface
+    // at or below it (a cave floor under a cave ceiling), else the nearest one
+    // below a point high above it. False outside ready zones or with no chunk
+    // collider there.
+    private static bool VoxelFloor(Vector3 p, out RaycastHit hit, out VoxelZone zone)
+    {
+        hit = default;
+        Plugin plugin = _self;
+        zone = plugin != null && plugin._zones.Count > 0 ? plugin.ZoneAt(p) : null;
+        if (zone == null) return false;
+        int mask = 1 << zone.Layer;
+        // A spawn point is where the player stood, a little over or into its
+        // floor; other queries sit on theirs.
+        float above = _findingSpawn ? 1f : 0.3f;
+        return NearestVoxelHit(p + Vector3.up * above, 2000f, mask, out hit)
+            || NearestVoxelHit(p + Vector3.up * 1000f, 2000f, mask, out hit);
+    }
+
+    // The nearest voxel chunk straight down from `from`. All hits are taken, so
+    // the game's own colliders on the same layer are looked past.
+    private static bool NearestVoxelHit(Vector3 from, float distance, int mask, out RaycastHit nearest)
+    {
+        nearest = default;
+        bool found = false;
+        int n = Physics.RaycastNonAlloc(from, Vector3.down, _ghHits, distance, mask, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < n; i++)
+        {
+            RaycastHit h = _ghHits[i];
+            if (h.collider == null || h.collider.GetComponent<VoxelTag>() == null) continue;
+            if (!found || h.distance < nearest.distance) { nearest = h; found = true; }
+        }
+        return found;
+    }
+
+    // A ready zone's top from its own grid, for zones that keep no colliders
+    // (far from the player) or where no chunk answered.
+    private static bool VoxelTop(Vector3 p, out float top)
+    {
+        Plugin plugin = _self;
+        VoxelZone z = plugin != null && plugin._zones.Count > 0 ? plugin.ZoneAt(p) : null;
+        top = z != null ? z.TopAt(p) : float.NaN;
+        return !float.IsNaN(top);
+    }
+
+    // The game's ray lands on a chunk, which has no Heightmap: the zone's
+    // Heightmap, its biome and the voxel normal are answered, at the voxel
+    // floor.
+    private static void GroundDataPostfix(ref Vector3 p, ref Vector3 normal,
+        ref Heightmap.Biome biome, ref Heightmap hmap)
+    {
+        if (!VoxelFloor(p, out RaycastHit hit, out VoxelZone z) || z.Heightmap == null) return;
+        p = hit.point;
+        normal = z.NormalAt(hit.point);
+        if (normal.y < 0f) normal = -normal;
+        hmap = z.Heightmap;
+        biome = hmap.GetBiome(p, 0.02f, false);
+    }
+
+    private static bool GroundHeightOutPrefix(Vector3 p, ref float height, ref bool __result)
+    {
+        if (!VoxelFloor(p, out RaycastHit hit, out _)) return true;
+        height = hit.point.y;
+        __result = true;
+        _ghAnswered = true;
+        return false;
+    }
+
+    // No chunk answered in a ready zone: the game's heightmap there is hidden
+    // or dug away, so the zone's own top is given.
+    private static void GroundHeightOutPostfix(Vector3 p, ref float height, ref bool __result)
+    {
+        if (_ghAnswered) { _ghAnswered = false; return; }
+        if (!VoxelTop(p, out float top)) return;
+        height = top;
+        __result = true;
+    }
+
+    private static void GroundHeightPostfix(Vector3 p, ref float __result)
+    {
+        if (VoxelFloor(p, out RaycastHit hit, out _)) __result = hit.point.y;
+        else if (VoxelTop(p, out float top)) __result = top;
+    }
+
     // --------------------------------------------------------- terrain ops ---
 
     // First ready zone whose horizontal bounds contain the point.
@@ -683,6 +840,15 @@ public sealed partial class Plugin : BaseUnityPlugin
         foreach (VoxelZone z in _zones.Values)
             if (z.Ready && z.Contains(new Vector3(p.x, z.Origin.y + 1f, p.z))) return z;
         return null;
+    }
+
+    // Where a zone should be but is not ready yet: a zone with saved digs, or
+    // any zone in world mode.
+    private bool ShouldBeVoxel(Vector3 p)
+    {
+        Vector2s id = ZoneSystem.GetZone(p);
+        if (_zones.TryGetValue(id, out VoxelZone z) && z.Ready) return false;
+        return _worldMode || _saved.Contains(id);
     }
 
     // Terrain ops in voxel zones (or where a zone should be) become voxel
@@ -765,5 +931,212 @@ public sealed partial class Plugin : BaseUnityPlugin
         // Protect is emptied once this stroke's edits are recorded, so it does not carry into the
         // next stroke.
         zone.Protect.Clear();
+    }
+    // The characters near a stroke are handed to the zone, so its edits leave
+    // them room instead of burying them.
+    private void ProtectCharacters(VoxelZone zone, Vector3 pos, float radius)
+    {
+        float r2 = radius * radius;
+        foreach (Character c in UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None))
+        {
+            if (c == null || c.IsDead() || (c.transform.position - pos).sqrMagnitude > r2) continue;
+            zone.Protect.Add(c.transform.position);
+        }
+    }
+
+    private static int _lookMask;
+
+    // The camera's centre ray onto a ready zone's chunk. Anything else in the
+    // way (a piece, a rock) means the look is not on voxel rock.
+    private bool LookHit(out RaycastHit hit, out VoxelZone zone)
+    {
+        hit = default;
+        zone = null;
+        Camera cam = Utils.GetMainCamera();
+        if (cam == null || _zones.Count == 0) return false;
+        if (_lookMask == 0) _lookMask = LayerMask.GetMask("static_solid", "terrain", "Default", "piece");
+        int mask = _lookMask;
+        foreach (VoxelZone z in _zones.Values) mask |= 1 << z.Layer;
+        if (!Physics.Raycast(cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out hit, 50f,
+            mask, QueryTriggerInteraction.Ignore)) return false;
+        VoxelTag tag = hit.collider.GetComponent<VoxelTag>();
+        // Only a zone still registered under its id: the chunks of a parked or
+        // replaced set would take edits that are never kept.
+        if (tag == null || tag.Zone == null || !tag.Zone.Ready
+            || !_zones.TryGetValue(tag.Zone.Zone, out VoxelZone live) || live != tag.Zone) return false;
+        zone = live;
+        return true;
+    }
+
+    // Flatten a ceiling or wall face: the rock standing out of the plane
+    // through the point, on the normal's side, is cut away within the radius.
+    private void FlattenPlane(VoxelZone zone, Vector3 point, float radius, Vector3 normal)
+    {
+        Log.LogInfo($"Flatten at {point} in voxel zone {zone.Zone.x},{zone.Zone.y}: "
+            + $"r {radius:0.0}, normal {normal.ToString("F2")}");
+        ProtectCharacters(zone, point, 8f);
+        Record(zone, VoxelEdit.Plane(point, radius, normal));
+        zone.Protect.Clear();
+    }
+
+    // ------------------------------------------------- tools and placement ---
+
+    // A stroke that only smooths: on voxel floors it smooths, on a ceiling or
+    // wall it flattens the face (the same test as TerrainOpPrefix).
+    private static bool FlattensFaces(TerrainOp.Settings s) => s != null && s.m_smooth && !s.m_raise;
+
+    // The looked-at voxel face a smoothing stroke at `at` flattens: a ceiling
+    // or a wall within 4 m of it. Floors get the stroke itself.
+    private bool FaceHit(Vector3 at, out RaycastHit hit, out VoxelZone zone)
+    {
+        return LookHit(out hit, out zone) && hit.normal.y <= 0.6f && (hit.point - at).sqrMagnitude < 16f;
+    }
+
+    // The stamina per use of the hoe, hammer and cultivator, from the config;
+    // -1 leaves the item as it is.
+    private static void ObjectDBPostfix(ObjectDB __instance)
+    {
+        Plugin plugin = _self;
+        if (plugin == null || __instance == null) return;
+        SetToolStamina(__instance, "Hoe", plugin._hoeStamina.Value);
+        SetToolStamina(__instance, "Hammer", plugin._hammerStamina.Value);
+        SetToolStamina(__instance, "Cultivator", plugin._cultivatorStamina.Value);
+    }
+
+    private static void SetToolStamina(ObjectDB db, string name, float stamina)
+    {
+        if (stamina < 0f) return;
+        GameObject prefab = db.GetItemPrefab(name);
+        ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (item == null) return;
+        item.m_itemData.m_shared.m_useStamina = stamina;
+        Log.LogInfo($"{name}: stamina per use {stamina:0.##}");
+    }
+
+    // The first time a tool's piece table is used, its terrain pieces become
+    // known to the player, so they can be placed on voxel ground from the
+    // start.
+    private static void SetPlaceModePrefix(Player __instance, PieceTable buildPieces)
+    {
+        if (__instance == null || buildPieces == null || !_tablesSeen.Add(buildPieces)) return;
+        HashSet<string> known = _knownRecipes(__instance);
+        if (known == null) return;
+        int added = 0;
+        foreach (GameObject go in buildPieces.m_pieces)
+        {
+            Piece piece = go != null ? go.GetComponent<Piece>() : null;
+            if (piece != null && piece.m_terrainOp != null && known.Add(piece.m_name)) added++;
+        }
+        if (added > 0) Log.LogInfo($"{buildPieces.name}: {added} terrain pieces made known");
+    }
+
+    // The placement ray on a voxel chunk: the zone's heightmap is given, so
+    // ground pieces (hoe and cultivator strokes) can be placed there.
+    private static void PieceRayPostfix(bool __result, Vector3 point, Vector3 normal, ref Heightmap heightmap)
+    {
+        Plugin plugin = _self;
+        if (!__result || heightmap != null || plugin == null || plugin._zones.Count == 0) return;
+        VoxelZone z = plugin.ZoneAt(point);
+        if (z == null || z.Heightmap == null) return;
+        // Only where the ray really met voxel ground: a short probe back along
+        // the normal finds the chunk under the point.
+        if (!Physics.Raycast(point + normal * 0.25f, -normal, out RaycastHit hit, 0.5f,
+            1 << z.Layer, QueryTriggerInteraction.Ignore)
+            || hit.collider.GetComponent<VoxelTag>() == null) return;
+        heightmap = z.Heightmap;
+    }
+
+    // The ghost the wall marker was last shown on, and the frame, for the ring
+    // below.
+    private static GameObject _markedGhost;
+    private static int _markedFrame = -10;
+
+    // While a smoothing tool's ghost looks at voxel rock on a wall or ceiling,
+    // the wall marker shows the face a stroke there flattens.
+    private static void PlacementGhostPostfix(Player __instance)
+    {
+        Plugin plugin = _self;
+        if (plugin == null || __instance != Player.m_localPlayer || plugin._zones.Count == 0) return;
+        GameObject ghost = _ghost(__instance);
+        if (ghost == null || !ghost.activeSelf) return;
+        // The ghost is a look only: the stroke is the tool's selected piece's.
+        ItemDrop.ItemData tool = _rightItem(__instance);
+        PieceTable table = tool != null ? tool.m_shared.m_buildPieces : null;
+        Piece piece = table != null ? table.GetSelectedPiece() : null;
+        TerrainOp.Settings s = piece != null ? piece.m_terrainOp : null;
+        if (!FlattensFaces(s) || !plugin.FaceHit(ghost.transform.position, out RaycastHit hit, out _)) return;
+        float half = Mathf.Max(1.5f, s.m_smoothRadius);
+        WallFx.Show(ghost, _marker(__instance), hit.point, hit.normal, half);
+        _markedGhost = ghost;
+        _markedFrame = Time.frameCount;
+        if (_ghostLogged.Add(ghost.name))
+            Log.LogInfo($"Wall marker on {ghost.name}: face normal {hit.normal.ToString("F2")}, "
+                + $"half size {half:0.0} m, placement rotation "
+                + $"{_placeRotation(__instance) * _placeRotationDeg(__instance):0} deg");
+    }
+
+    private static readonly HashSet<CircleProjector> _ringsHidden = new();
+
+    // The tool's ring is set onto the voxel ground under it, and hidden while
+    // the wall marker shows the face the stroke will flatten instead.
+    private static void CircleProjectorPostfix(CircleProjector __instance)
+    {
+        Plugin plugin = _self;
+        if (plugin == null || __instance == null) return;
+        List<GameObject> segments = _segments(__instance);
+        if (segments == null || segments.Count == 0) return;
+        bool hide = _markedGhost != null && Time.frameCount - _markedFrame <= 1
+            && Under(__instance.transform, _markedGhost.transform);
+        if (hide || _ringsHidden.Contains(__instance))
+        {
+            foreach (GameObject seg in segments)
+                if (seg != null && seg.activeSelf == hide) seg.SetActive(!hide);
+            if (hide) { _ringsHidden.Add(__instance); return; }
+            _ringsHidden.Remove(__instance);
+        }
+        if (plugin._zones.Count == 0) return;
+        Vector3 c = __instance.transform.position;
+        int moved = 0;
+        foreach (GameObject seg in segments)
+        {
+            if (seg == null) continue;
+            Vector3 sp = seg.transform.position;
+            VoxelZone z = plugin.ZoneAt(sp);
+            if (z == null) continue;
+            // From a little over the ring, so a segment over a pit goes down
+            // to its floor and one on a slope up onto it.
+            if (!NearestVoxelHit(new Vector3(sp.x, Mathf.Max(sp.y, c.y) + 2f, sp.z), 12f,
+                1 << z.Layer, out RaycastHit hit)) continue;
+            seg.transform.position = new Vector3(sp.x, hit.point.y + 0.05f, sp.z);
+            moved++;
+        }
+        if (moved > 0 && _projLogged.Add(__instance.GetInstanceID()))
+            Log.LogInfo($"Ring {__instance.name}: {moved} of {segments.Count} segments set onto voxel ground");
+    }
+
+    private static bool Under(Transform t, Transform root)
+    {
+        for (; t != null; t = t.parent)
+            if (t == root) return true;
+        return false;
+    }
+
+    // A smoothing stroke aimed at a voxel wall flattens that wall: the piece
+    // is not placed, the tool's swing is played here. Ceilings are left to
+    // TerrainOpPrefix, which flattens them as the stroke lands.
+    private static bool PlacePiecePrefix(Player __instance, Piece piece, ref bool __result)
+    {
+        Plugin plugin = _self;
+        if (plugin == null || piece == null || __instance != Player.m_localPlayer) return true;
+        TerrainOp.Settings s = piece.m_terrainOp;
+        GameObject ghost = _ghost(__instance);
+        if (!FlattensFaces(s) || ghost == null || _rightItem(__instance) == null
+            || !plugin.FaceHit(ghost.transform.position, out RaycastHit hit, out VoxelZone zone)
+            || hit.normal.y < -0.6f) return true;
+        plugin.FlattenPlane(zone, hit.point, Mathf.Max(1.5f, s.m_smoothRadius), hit.normal);
+        ZSyncAnimation zanim = _zanimRef(__instance);
+        if (zanim != null) zanim.SetTrigger("swing");
+        __result = true;
+        return false;
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
+using System.Threading;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
@@ -373,6 +374,48 @@ public sealed partial class Plugin
         return quiet;
     }
 
+    // Physics errors about mesh colliders (the voxel chunks' are the ones built at run time),
+    // counted from any thread; the first is logged, the rest only counted.
+    private static int _physxErrors;
+    private static int _physxLogged;
+    // Set while PhysxLog logs, so its own line coming back through the log callback is skipped.
+    [ThreadStatic]
+    private static bool _inPhysxLog;
+
+    /// <summary>
+    /// Unity's threaded log callback, so it may run on a worker thread: only interlocked counts
+    /// and one log line, no Unity objects.
+    /// </summary>
+    private static void PhysxLog(string condition, string stackTrace, LogType type)
+    {
+        if (type == LogType.Log || _inPhysxLog || condition == null)
+        {
+            return;
+        }
+
+        if (condition.IndexOf("PhysX", StringComparison.OrdinalIgnoreCase) < 0
+            && condition.IndexOf("MeshCollider", StringComparison.OrdinalIgnoreCase) < 0)
+        {
+            return;
+        }
+
+        Interlocked.Increment(ref _physxErrors);
+        if (Interlocked.Exchange(ref _physxLogged, 1) != 0)
+        {
+            return;
+        }
+
+        _inPhysxLog = true;
+        try
+        {
+            Log.LogWarning(string.Format("Physics {0}: {1} (later ones only counted)\n{2}", type, condition, stackTrace));
+        }
+        finally
+        {
+            _inPhysxLog = false;
+        }
+    }
+
     internal static bool PickMode => _self != null && _self._pickMode;
 
     /// <summary>
@@ -640,5 +683,190 @@ public sealed partial class Plugin
         }
 
         return radius;
+    }
+
+    // The attack that dug last, and its frame: one swing digs once, even when both attack patches
+    // see it.
+    private static Attack _digAttack;
+    private static int _digFrame = -1;
+
+    /// <summary>
+    /// Harmony prefix: a pickaxe hit on the ground in a voxel zone, or where one should be, digs a
+    /// sphere there, and the game's own terrain dig is skipped. Elsewhere the game digs.
+    /// </summary>
+    private static bool SpawnOnHitTerrainPrefix(Attack __instance, Vector3 hitPoint)
+    {
+        Plugin self = _self;
+        if (self == null || __instance == null)
+        {
+            return true;
+        }
+
+        return !self.PickaxeDig(__instance, hitPoint);
+    }
+
+    /// <summary>
+    /// Harmony postfix: the game's melee attack sends only hits on its own terrain to
+    /// SpawnOnHitTerrain. A swing whose ray lands on a voxel chunk digs there through the same dig.
+    /// </summary>
+    private static void MeleePostfix(Attack __instance)
+    {
+        Plugin self = _self;
+        if (self == null || __instance == null || self._zones.Count == 0
+            || (_digAttack == __instance && _digFrame == Time.frameCount))
+        {
+            return;
+        }
+
+        Humanoid character = _attackCharacter(__instance);
+        if (character == null)
+        {
+            return;
+        }
+
+        // The nearest hit along the swing that is not the attacker itself decides.
+        Transform own = character.transform;
+        int n = Physics.RaycastNonAlloc(character.GetEyePoint(), character.GetLookDir(), _meleeHits,
+            __instance.m_attackRange, ~0, QueryTriggerInteraction.Ignore);
+        int nearest = -1;
+        for (int i = 0; i < n; i++)
+        {
+            if (_meleeHits[i].collider == null || Under(_meleeHits[i].collider.transform, own))
+            {
+                continue;
+            }
+
+            if (nearest < 0 || _meleeHits[i].distance < _meleeHits[nearest].distance)
+            {
+                nearest = i;
+            }
+        }
+
+        if (nearest >= 0 && _meleeHits[nearest].collider.GetComponent<VoxelTag>() != null)
+        {
+            self.PickaxeDig(__instance, _meleeHits[nearest].point);
+        }
+    }
+
+    private static readonly RaycastHit[] _meleeHits = new RaycastHit[16];
+
+    /// <summary>
+    /// The pickaxe dig of both attack patches: a sphere sized by the tool and the skill, recorded
+    /// in the ready zone at the point, or applied everywhere it reaches where a zone should be but
+    /// is not built yet. False when nothing is dug (not a pickaxe, or no voxel ground here).
+    /// </summary>
+    private bool PickaxeDig(Attack attack, Vector3 point)
+    {
+        Humanoid character = _attackCharacter(attack);
+        ItemDrop.ItemData weapon = _attackWeapon(attack);
+        if (character == null || weapon == null || weapon.GetDamage().m_pickaxe <= 0f)
+        {
+            return false;
+        }
+
+        VoxelZone zone = ZoneAt(point);
+        if (zone == null && !ShouldBeVoxel(point))
+        {
+            return false;
+        }
+
+        float radius = DigRadiusFor(character, weapon);
+        VoxelEdit dig = VoxelEdit.Sphere(point, radius);
+        _digAttack = attack;
+        _digFrame = Time.frameCount;
+        if (zone == null)
+        {
+            // The zone is built soon after; the dig is already in its saved edits by then.
+            ApplyEverywhere(dig, radius + 1f, null, null);
+            Hurry(point);
+            return true;
+        }
+
+        Log.LogInfo(string.Format("Dig at {0} in voxel zone {1},{2}: r {3:0.00}", point, zone.Zone.x, zone.Zone.y, radius));
+        // The pieces on this ground are noticed before it goes.
+        NoticeDig(point, radius);
+        Record(zone, dig);
+        return true;
+    }
+
+    /// <summary>
+    /// Build pieces standing on dug ground. With NotifyOncePerDig the grounded ones touching the dig
+    /// are held (their wear paused) until the zone's new colliders are in, and ReleaseHeld tells
+    /// them once; the old way tells every piece in the area right away.
+    /// </summary>
+    private static void NoticeDig(Vector3 center, float radius)
+    {
+        // A little past the sphere: a piece on its rim loses ground too.
+        float reach = radius + 0.5f;
+        if (!VoxelZone.NotifyOncePerDig)
+        {
+            NotifyArea(center, reach);
+            return;
+        }
+
+        _notifyList.Clear();
+        GroundContacts.Touching(center, reach, _notifyList);
+        foreach (WearNTear w in _notifyList)
+        {
+            if (_held.Add(w))
+            {
+                GroundContacts.Told++;
+            }
+        }
+
+        _notifyList.Clear();
+    }
+
+    /// <summary>
+    /// The old way (NotifyOncePerDig off): every piece with a collider in the area works out its
+    /// support now. Called at the dig, and again by the zone for each collider covering a recent
+    /// dig as it comes in.
+    /// </summary>
+    internal static void NotifyArea(Vector3 center, float radius)
+    {
+        int n = Physics.OverlapSphereNonAlloc(center, radius, _areaHits, ~0, QueryTriggerInteraction.Ignore);
+        _areaSeen.Clear();
+        _notifyList.Clear();
+        for (int i = 0; i < n; i++)
+        {
+            WearNTear w = _areaHits[i] != null ? _areaHits[i].GetComponentInParent<WearNTear>() : null;
+            // A piece with several colliders in the area is told once.
+            if (w != null && _areaSeen.Add(w))
+            {
+                _notifyList.Add(w);
+            }
+        }
+
+        foreach (WearNTear w in _notifyList)
+        {
+            TellSupport(w);
+            GroundContacts.Told++;
+        }
+
+        _notifyList.Clear();
+        _areaSeen.Clear();
+    }
+
+    /// <summary>
+    /// Tells a piece about its ground: its support is worked out again now (through the patched
+    /// method, so GroundContacts files it anew).
+    /// </summary>
+    private static void TellSupport(WearNTear w)
+    {
+        if (w == null)
+        {
+            return;
+        }
+
+        _updateSupport(w);
+    }
+
+    /// <summary>
+    /// Harmony prefix (priority 900): a held piece's wear waits, so a support check made between
+    /// the old ground colliders going and the new ones coming in does not break it.
+    /// </summary>
+    private static bool HoldWearPrefix(WearNTear __instance)
+    {
+        return !_held.Contains(__instance);
     }
 }

@@ -1,13 +1,134 @@
 using System;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
+using Unity.Collections;
+using Unity.Jobs;
 using UnityEngine;
 
 namespace VoxelTerrain
 {
+    [BepInPlugin(Plugin.Guid, "VoxelTerrain", Plugin.Version)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
+        public const string Guid = "voxelterrain";
+        public const string Version = "0.27.22";
+        // Edits per batch: per zone-data packet, and per Update of a zone not yet built.
+        internal const int ZoneChunk = 256;
+        // Columns of the screen-probe grid; ScreenProbe's 96 x 54 walk depends on it.
+        private const int ProbeW = 96;
+
+        internal static ManualLogSource Log;
+        private static Plugin _self;
+        // True after a teleport until the zones around the player are built; the patched
+        // Player.IsTeleporting reads it, so it is static.
+        internal static bool LoadingHold;
+        // Set by a finished own-ground job on its worker thread.
+        private static volatile bool GroundJobDone;
+        // The game's own (non-distant) heightmap regenerations, counted by RegeneratePostfix;
+        // VanillaRegensLast is the count of the last report period.
+        private static int VanillaRegens;
+        private static int VanillaRegensLast;
+
+        // Settings.
+        private static ConfigEntry<bool> _devMode;
+        private ConfigEntry<bool> _digScale;
+        private ConfigEntry<bool> _showStatus;
+        private ConfigEntry<bool> _checkOwnGround;
+        private ConfigEntry<bool> _ownGround;
+        private ConfigEntry<KeyboardShortcut> _caveDebugKey;
+        private ConfigEntry<KeyboardShortcut> _revertKey;
+        private ConfigEntry<KeyboardShortcut> _partsViewKey;
+        private ConfigEntry<KeyboardShortcut> _wallLookKey;
+        private ConfigEntry<KeyboardShortcut> _soilLookKey;
+        private ConfigEntry<float> _cellSize;
+        private ConfigEntry<float> _digRadius;
+        private ConfigEntry<float> _depthBelow;
+        private ConfigEntry<float> _heightAbove;
+        private ConfigEntry<float> _loadDistance;
+        private ConfigEntry<float> _activeDistance;
+        private ConfigEntry<float> _hoeStamina;
+        private ConfigEntry<float> _hammerStamina;
+        private ConfigEntry<float> _cultivatorStamina;
+        private ConfigEntry<float> _soilDepth;
+        private ConfigEntry<float> _stonePerM3;
+        private ConfigEntry<int> _maxZones;
+        private ConfigEntry<int> _warmZones;
+        private ConfigEntry<double> _meshBudget;
+        private ConfigEntry<string> _wallMaterial;
+        private ConfigEntry<string> _soilMaterial;
+
+        // Attack's private character and weapon, for the static dig patches.
+        private static AccessTools.FieldRef<Attack, Humanoid> _attackCharacter;
+        private static AccessTools.FieldRef<Attack, ItemDrop.ItemData> _attackWeapon;
+
+        // The world and session.
+        private string _world;
+        private bool _remote;
+        private bool _worldMode;
+        private bool _indexReceived;
+        private bool _wasTeleporting;
+
+        // Timers, in Time.unscaledTime.
+        private float _nextScan;
+        private float _nextRescue;
+        private float _nextSelfCheck;
+        private float _nextStatsLog;
+        private float _nextPartsView;
+        private float _nextProvisionalCheck;
+        private static float _paintFollowAt;
+
+        // Scan.
+        private bool _createWaited;
+        private int _createDeferred;
+
+        // The visibility ray batch.
+        private NativeArray<RaycastCommand> _visCmdArr;
+        private NativeArray<RaycastHit> _visHitArr;
+        private JobHandle _visJob;
+        private bool _visPending;
+        private Quaternion _visRot;
+        private float _visSettleUntil;
+        private bool _visWaited;
+        private bool _skipVis;
+        private int _visSkipped;
+        private int _probeCount;
+        private int _probeIndex;
+        private int _probeMask;
+        private Vector3 _sortFrom;
+        private Comparison<VoxelZone> _byEdgeDistance;
+
+        // Looks.
+        private int _wallLook;
+        private Material _wallMat;
+        private Material _wallMatFixed;
+        private Material _soilMat;
+        private bool _wallMatSearched;
+        private bool _soilSearched;
+
+        // Debug and input.
+        private bool _pickMode;
+        private bool _savedCapture;
+        private bool _partsView;
+        private string _lastPickaxe;
+
+        // Grass-probe counters, written by the static ground-info patches.
+        private static int _giCalls, _giOk, _giMiss, _giOther, _giFlipped, _giSteep, _giTilt20, _giCleared, _giNoBiome;
+        private static double _giVegSum, _giAltSum;
+        private static int _vCalls, _vOk, _vTilt20, _vSteep, _vCleared;
+        private static bool _inVoxelProbe;
+        private int _lastLoggedCalls;
+
+        // Counters for the profile line.
+        private static int _rescues;
+        private static int _meshesSkipped;
+        private int _restored;
+
+        // The zone being constructed, for OwnHeight; set only around the VoxelZone constructor.
+        private Vector2s? _ownTarget;
+        private OwnZone _ownTargetData;
+
         void Awake()
         {
             // _self is set first so static Harmony callbacks patched below can reach the instance.

@@ -1,0 +1,50 @@
+// Stand-in for the BepInEx loader: log sources, their events, the console.
+using System;
+
+namespace BepInEx.Logging
+{
+    [Flags]
+    public enum LogLevel
+    {
+        None = 0,
+        Fatal = 1,
+        Error = 2,
+        Warning = 4,
+        Message = 8,
+        Info = 16,
+        Debug = 32,
+        All = 63,
+    }
+
+    public sealed class LogEventArgs : EventArgs
+    {
+        public LogEventArgs(object data, LogLevel level, ManualLogSource source) => (Data, Level, Source) = (data, level, source);
+
+        public object Data { get; }
+        public LogLevel Level { get; }
+        public ManualLogSource Source { get; }
+    }
+
+    public class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        public string SourceName { get; }
+        public event EventHandler<LogEventArgs> LogEvent;
+        // Only the loader's own sources reach the console.
+        internal bool ToConsole;
+
+        public void Log(LogLevel level, object data)
+        {
+            LogEvent?.Invoke(this, new LogEventArgs(data, level, this));
+            if (ToConsole) Console.WriteLine($"[{level}:{SourceName}] {data}");
+        }
+
+        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+        public void LogError(object data) => Log(LogLevel.Error, data);
+        public void LogWarning(object data) => Log(LogLevel.Warning, data);
+        public void LogMessage(object data) => Log(LogLevel.Message, data);
+        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+    }
+}

@@ -30,9 +30,8 @@ namespace BepInEx.Configuration
     public sealed class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-            => (Description, AcceptableValues) = (description, acceptableValues);
+            => AcceptableValues = acceptableValues;
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

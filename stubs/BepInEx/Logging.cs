@@ -6,14 +6,12 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
         Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,
         Info = 16,
         Debug = 32,
-        All = 63,
     }
 
     public sealed class LogEventArgs : EventArgs
@@ -40,11 +38,7 @@ namespace BepInEx.Logging
             if (ToConsole) Console.WriteLine($"[{level}:{SourceName}] {data}");
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -14,8 +14,7 @@ public class HitData
 
 public class ZSyncAnimation : MonoBehaviour
 {
-    public string m_lastTrigger;
-    public void SetTrigger(string name) => m_lastTrigger = name;
+    public void SetTrigger(string name) { }
 }
 
 public class SEMan
@@ -131,7 +130,6 @@ public class Character : MonoBehaviour
     public Vector3 GetVelocity() => m_body.linearVelocity;
     public virtual bool IsEncumbered() => false;
     public virtual float GetSkillLevel(Skills.SkillType skill) => 0f;
-    public virtual void RaiseSkill(Skills.SkillType skill, float value) { }
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
     public Vector3 GetLookDir() => m_lookDir;
     public void LookAt(Vector3 point) => m_lookDir = (point - GetEyePoint()).normalized;
@@ -152,7 +150,6 @@ public class Attack
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
     public float m_attackRange = 2.5f;
-    public static Vector3 LastTerrainHit;
 
     public Attack(Humanoid character, ItemDrop.ItemData weapon) => (m_character, m_weapon) = (character, weapon);
 
@@ -175,7 +172,6 @@ public class Attack
     [MethodImpl(NoInlining)]
     private void SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab)
     {
-        LastTerrainHit = hitPoint;
         if (m_weapon.GetDamage().m_pickaxe > 0f)
             TerrainOp.Spawn(hitPoint, new TerrainOp.Settings { m_raise = true, m_raiseRadius = 1f, m_raiseDelta = -0.3f });
     }
@@ -237,7 +233,7 @@ public class Player : Humanoid
     public override bool IsEncumbered() => m_carried > GetMaxCarryWeight();
     public Skills GetSkills() => m_skills;
     public override float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
-    public override void RaiseSkill(Skills.SkillType skill, float value) => m_skills.RaiseSkill(skill, value);
+    public void RaiseSkill(Skills.SkillType skill, float value) => m_skills.RaiseSkill(skill, value);
 
     public override void EquipItem(ItemDrop.ItemData item)
     {
@@ -357,7 +353,6 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0,
         Pickaxes = 12,
         Run = 102,
     }

@@ -26,7 +26,7 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name;
             public Sprite[] m_icons;
-            public float m_weight = 1f, m_useStamina = 5f;
+            public float m_useStamina = 5f;
             public int m_maxStackSize = 50;
             public HitData.DamageTypes m_damages, m_damagesPerLevel;
             public PieceTable m_buildPieces;

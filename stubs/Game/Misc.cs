@@ -12,20 +12,14 @@ public class MessageHud : MonoBehaviour
     public enum MessageType
     {
         TopLeft = 1,
-        Center = 2,
     }
 
     public static MessageHud instance { get; private set; }
-    public string m_lastMessage;
 
     private void Awake() => instance = this;
     private void OnDestroy() => instance = null;
 
-    public void ShowMessage(MessageType type, string text)
-    {
-        m_lastMessage = text;
-        Console.WriteLine("[hud] " + text);
-    }
+    public void ShowMessage(MessageType type, string text) => Console.WriteLine("[hud] " + text);
 }
 
 // Made on first use, in the preferences' language.
@@ -46,15 +40,12 @@ public class Localization
     }
 
     private void AddWord(string key, string value) => m_words[key] = value;
-    public string Translate(string word) => m_words.TryGetValue(word, out string text) ? text : word;
 }
 
 public static class PlatformPrefs
 {
-    private static readonly Dictionary<string, string> s_strings = new Dictionary<string, string>();
-
-    public static string GetString(string key, string defaultValue) => s_strings.TryGetValue(key, out string v) ? v : defaultValue;
-    public static void SetString(string key, string value) => s_strings[key] = value;
+    // Nothing is saved here.
+    public static string GetString(string key, string defaultValue) => defaultValue;
 }
 
 public static class Utils

@@ -47,7 +47,12 @@ public class ZPackage
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public byte[] ReadByteArray()
+    {
+        int n = m_reader.ReadInt32();
+        byte[] data = m_reader.ReadBytes(n);
+        return data.Length == n ? data : throw new EndOfStreamException();
+    }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 }
 

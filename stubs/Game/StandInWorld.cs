@@ -16,7 +16,8 @@ public static class StandInWorld
         Destroy();
         Root = new GameObject("_World");
         WorldGenerator.instance = new WorldGenerator();
-        HeightmapBuilder.instance = new HeightmapBuilder();
+        HeightmapBuilder.instance = new HeightmapBuilder(WorldGenerator.instance);
+        _ = Localization.instance;   // the game's words come up (SetupLanguage) on first use
         ZDOMan.instance = new ZDOMan();
         ZRoutedRpc.instance = new ZRoutedRpc();
         Root.AddComponent<ZNet>().Init(worldName, server);

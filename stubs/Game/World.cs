@@ -50,6 +50,10 @@ public class WorldGenerator
 public class HeightmapBuilder
 {
     public static HeightmapBuilder instance { get; internal set; }
+    // Its world's generator: Build runs on worker threads, maybe after the world is gone.
+    private readonly WorldGenerator m_generator;
+
+    public HeightmapBuilder(WorldGenerator generator) => m_generator = generator;
 
     // In: centre, width, scale. Out: (width+1)^2 heights and biome colours, rows along z.
     public sealed class HMBuildData
@@ -70,7 +74,7 @@ public class HeightmapBuilder
 
     private void Build(HMBuildData data)
     {
-        WorldGenerator gen = WorldGenerator.instance;
+        WorldGenerator gen = m_generator;
         int w1 = data.m_width + 1;
         float half = data.m_width * data.m_scale * 0.5f;
         data.m_heights = new float[w1 * w1];
@@ -132,7 +136,7 @@ public class Heightmap : MonoBehaviour
         TerrainOp.ReadEdits(ZoneSystem.GetZone(transform.position), data.m_heights, m_paint);
         m_heights.Clear();
         m_heights.AddRange(data.m_heights);
-        m_paintMask ??= new Texture2D(w1, w1) { name = name + " paint" };
+        if (m_paintMask == null) m_paintMask = new Texture2D(w1, w1) { name = name + " paint" };
         m_paintMask.SetPixels32(m_paint);
         m_colors = data.m_colors;
         // The far terrain is only drawn.
@@ -166,7 +170,7 @@ public class Heightmap : MonoBehaviour
         var t = new List<int>();
         for (int a = 0; a < w1 * m_width; a++)
             if ((a + 1) % w1 != 0) t.AddRange(new[] { a, a + w1, a + 1, a + 1, a + w1, a + w1 + 1 });
-        mesh ??= new Mesh { name = name };
+        if (mesh == null) mesh = new Mesh { name = name };
         mesh.vertices = v;
         mesh.triangles = t.ToArray();
         return mesh;
@@ -310,22 +314,17 @@ public class ZoneSystem : MonoBehaviour
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance { get; private set; }
-    // Where grass stands; only ResetGrass places it.
-    public readonly List<Vector3> m_grass = new List<Vector3>();
 
     private void Awake() => instance = this;
     private void OnDestroy() => instance = null;
 
-    // On flat, unpainted ground, a few probes across.
+    // Asks the ground at a few probes across, as the game does to place grass.
     public void ResetGrass(Vector3 center, float radius)
     {
-        m_grass.RemoveAll(g => new Vector2(g.x - center.x, g.z - center.z).magnitude <= radius);
         float step = Mathf.Max(2f, radius / 4f);
         for (float dz = -radius; dz <= radius; dz += step)
             for (float dx = -radius; dx <= radius; dx += step)
-                if (dx * dx + dz * dz <= radius * radius && GetGroundInfo(center + new Vector3(dx, 0f, dz), out Vector3 point, out Vector3 normal,
-                        out Heightmap hmap, out _) && normal.y > 0.8f && !hmap.IsCleared(point))
-                    m_grass.Add(point);
+                if (dx * dx + dz * dz <= radius * radius) GetGroundInfo(center + new Vector3(dx, 0f, dz), out _, out _, out _, out _);
     }
 
     [MethodImpl(NoInlining)]

@@ -21,22 +21,17 @@ namespace UnityEngine.Rendering
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
     }
 
     public enum ReflectionProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
     }
 
     public enum ShaderPropertyType
     {
-        Color = 0,
-        Vector = 1,
         Float = 2,
         Range = 3,
-        Texture = 4,
     }
 
     public enum ShadowCastingMode

@@ -19,7 +19,6 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
             Time.frameCount++;
             Input.BeginFrame();
             List<MonoBehaviour> all;
@@ -57,7 +56,7 @@ namespace UnityEngine
                 if (!kept.Contains(o) && !(o is Component c && kept.Contains(c.gameObject))) Object.Destroy(o);
             }
             Compact();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.realtimeSinceStartup = 0f;
+            Time.time = Time.deltaTime = Time.unscaledTime = 0f;
             Time.frameCount = 0;
             Input.Reset();
             GUI.Drawn.Clear();
@@ -92,7 +91,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
     }
 
@@ -102,15 +100,12 @@ namespace UnityEngine
         Escape = 27,
         Delete = 127,
         Home = 278,
-        End = 279,
         PageUp = 280,
         PageDown = 281,
-        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287,
+        F3 = 284, F4 = 285,
         RightShift = 303,
         LeftShift = 304,
-        RightControl = 305,
         LeftControl = 306,
-        RightAlt = 307,
         LeftAlt = 308,
         Mouse0 = 323,
     }
@@ -185,9 +180,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Write(message, LogType.Log, ""); }
         public static void LogWarning(object message) { Write(message, LogType.Warning, ""); }
-        public static void LogError(object message) { Write(message, LogType.Error, ""); }
         public static void LogException(Exception e) { Write(e.GetType().Name + ": " + e.Message, LogType.Exception, e.StackTrace ?? ""); }
 
         private static void Write(object message, LogType type, string stackTrace)

@@ -36,7 +36,6 @@ namespace UnityEngine
         private static bool Gone(Object o) { return ReferenceEquals(o, null) || o.Destroyed; }
         public static bool operator ==(Object a, Object b) { return Gone(a) || Gone(b) ? Gone(a) && Gone(b) : ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object exists) { return !Gone(exists); }
         public override bool Equals(object other) { return (other == null || other is Object) && this == (Object)other; }
         public override int GetHashCode() { return _id; }
         public override string ToString() { return _name + " (" + GetType().Name + ")"; }
@@ -274,7 +273,7 @@ namespace UnityEngine
     {
         // Moves with any transform or activity change, so cached world matrices refresh.
         private static int _stamp;
-        private Vector3 _localPosition, _localScale = Vector3.one;
+        private Vector3 _localPosition;
         private Quaternion _localRotation = Quaternion.identity;
         internal readonly List<Transform> Children = new List<Transform>();
         private Affine _world;
@@ -299,7 +298,7 @@ namespace UnityEngine
             {
                 if (_worldStamp != _stamp)
                 {
-                    Affine local = Affine.TRS(_localPosition, _localRotation, _localScale);
+                    Affine local = Affine.TRS(_localPosition, _localRotation, Vector3.one);
                     _world = parent != null ? parent.LocalToWorld * local : local;
                     _worldStamp = _stamp;
                 }
@@ -308,7 +307,6 @@ namespace UnityEngine
         }
 
         public Vector3 localPosition { get => _localPosition; set { _localPosition = value; Changed(); } }
-        public Vector3 localScale { get => _localScale; set { _localScale = value; Changed(); } }
 
         public Vector3 position
         {

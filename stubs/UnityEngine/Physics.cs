@@ -117,8 +117,6 @@ namespace UnityEngine
     public static class Physics
     {
         private const int DefaultRaycastLayers = -5;   // all but "Ignore Raycast"
-        // The engine's defaults: triggers are hit unless a query says otherwise; back faces are not.
-        public static bool queriesHitTriggers = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -172,7 +170,8 @@ namespace UnityEngine
 
         private static bool Usable(Collider c, int layerMask, QueryTriggerInteraction triggers)
         {
-            bool hitTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // UseGlobal is the engine's default: triggers are hit.
+            bool hitTriggers = triggers != QueryTriggerInteraction.Ignore;
             return !c.Destroyed && c.enabled && (!c.isTrigger || hitTriggers) && ((1 << c.gameObject.layer) & layerMask) != 0;
         }
 

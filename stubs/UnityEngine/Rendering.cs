@@ -92,9 +92,6 @@ namespace UnityEngine
             }
         }
 
-        // Stand-in only: declares a property, as a shader's source would.
-        public void AddProperty(string name, ShaderPropertyType type) { _properties.Add((name, type)); }
-
         internal bool Declares(string name) { return _properties.Exists(p => p.Name == name); }
         public int GetPropertyCount() { return _properties.Count; }
         public string GetPropertyName(int propertyIndex) { return _properties[propertyIndex].Name; }

@@ -28,7 +28,7 @@ namespace VoxelTerrain
         /// machine owns.</summary>
         public static void Tick()
         {
-            if (_enabled == null || !_enabled.Value) return;
+            if (!_enabled.Value) return;
             // A copy, since destroying a drop takes it out of the game's list.
             _buf.Clear();
             _buf.AddRange(_drops());

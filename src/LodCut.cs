@@ -39,7 +39,7 @@ namespace VoxelTerrain
 
         static void RebuildPostfix(Heightmap __instance)
         {
-            if (__instance == null || !__instance.IsDistantLod) return;
+            if (!__instance.IsDistantLod) return;
             MeshFilter mf = __instance.GetComponent<MeshFilter>();
             Mesh mesh = mf != null ? mf.sharedMesh : null;
             if (mesh == null) { _lods.Remove(__instance); return; }

@@ -361,6 +361,7 @@ namespace VoxelTerrain
             b.Append($"; array pool {PoolBudget.Kept / mb:0.0} MB kept (vertices {ArrayPool<PackedMesh.Vertex>.KeptBytes / mb:0.0}), "
                 + $"{dropped / mb:0.0} MB dropped, vertex misses {ArrayPool<PackedMesh.Vertex>.TopMisses(3)}");
             b.Append($"; ground contacts {GroundContacts.Count}, told {GroundContacts.Told}, checked {GroundContacts.Checked}; {TarFix.Status()}");
+            b.Append($"; mesh collider errors {_physxErrors}");
             return b.ToString();
         }
 
@@ -501,7 +502,7 @@ namespace VoxelTerrain
         private bool HoldSpawn(Vector3 pos)
         {
             if (!_spawnHolding) { return false; }
-            if (ShouldBeVoxel(pos))
+            if (SpawnWaits(pos))
             {
                 if (_spawnWaitStart < 0f) { _spawnWaitStart = Time.unscaledTime; }
                 if (Time.unscaledTime - _spawnWaitStart <= SpawnHoldLimit) { return true; }
@@ -617,9 +618,8 @@ namespace VoxelTerrain
                 {
                     foreach (VoxelEdit e in n.Edits)
                     {
-                        // The reach Record gives an edit (square strokes reach their corners).
-                        bool square = (e.Kind == 'L' && e.A > 0f) || (e.Kind == 'R' && e.C > 0f);
-                        if (EdgeDistance(zone.Zone, e.P) > e.R * (square ? 1.42f : 1f) + 1f) { continue; }
+                        // The reach Record gives an edit.
+                        if (EdgeDistance(zone.Zone, e.P) > EditReach(e)) { continue; }
                         // Edits are told apart by their saved line, which is exact.
                         if (have == null)
                         {

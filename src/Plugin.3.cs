@@ -629,7 +629,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // above it.
         if (usedLogoutPoint && _caveLogout.HasValue && Flat(_caveLogout.Value - point) < 1f)
             point = _caveLogout.Value;
-        if (!plugin.ShouldBeVoxel(point))
+        if (!plugin.SpawnWaits(point))
         {
             _spawnWaitStart = -1f;
             return;
@@ -851,6 +851,13 @@ public sealed partial class Plugin : BaseUnityPlugin
         return _worldMode || _saved.Contains(id);
     }
 
+    // A spawn waits where ShouldBeVoxel says, and on a client without the host's zone list
+    // yet, which cannot tell (as AreaBuilt).
+    private bool SpawnWaits(Vector3 p)
+    {
+        return (_remote && !_indexReceived) || ShouldBeVoxel(p);
+    }
+
     // Terrain ops in voxel zones (or where a zone should be) become voxel
     // edits and lose their heightmap effect; a smoothing stroke aimed at a
     // ceiling close by flattens that ceiling instead.
@@ -997,7 +1004,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private static void ObjectDBPostfix(ObjectDB __instance)
     {
         Plugin plugin = _self;
-        if (plugin == null || __instance == null) return;
+        if (plugin == null) return;
         SetToolStamina(__instance, "Hoe", plugin._hoeStamina.Value);
         SetToolStamina(__instance, "Hammer", plugin._hammerStamina.Value);
         SetToolStamina(__instance, "Cultivator", plugin._cultivatorStamina.Value);
@@ -1018,7 +1025,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     // start.
     private static void SetPlaceModePrefix(Player __instance, PieceTable buildPieces)
     {
-        if (__instance == null || buildPieces == null || !_tablesSeen.Add(buildPieces)) return;
+        if (buildPieces == null || !_tablesSeen.Add(buildPieces)) return;
         HashSet<string> known = _knownRecipes(__instance);
         if (known == null) return;
         int added = 0;
@@ -1082,7 +1089,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     private static void CircleProjectorPostfix(CircleProjector __instance)
     {
         Plugin plugin = _self;
-        if (plugin == null || __instance == null) return;
+        if (plugin == null) return;
         List<GameObject> segments = _segments(__instance);
         if (segments == null || segments.Count == 0) return;
         bool hide = _markedGhost != null && Time.frameCount - _markedFrame <= 1

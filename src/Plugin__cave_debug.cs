@@ -697,7 +697,7 @@ public sealed partial class Plugin
     private static bool SpawnOnHitTerrainPrefix(Attack __instance, Vector3 hitPoint)
     {
         Plugin self = _self;
-        if (self == null || __instance == null)
+        if (self == null)
         {
             return true;
         }
@@ -712,7 +712,7 @@ public sealed partial class Plugin
     private static void MeleePostfix(Attack __instance)
     {
         Plugin self = _self;
-        if (self == null || __instance == null || self._zones.Count == 0
+        if (self == null || self._zones.Count == 0
             || (_digAttack == __instance && _digFrame == Time.frameCount))
         {
             return;
@@ -783,8 +783,6 @@ public sealed partial class Plugin
         }
 
         Log.LogInfo(string.Format("Dig at {0} in voxel zone {1},{2}: r {3:0.00}", point, zone.Zone.x, zone.Zone.y, radius));
-        // The pieces on this ground are noticed before it goes.
-        NoticeDig(point, radius);
         Record(zone, dig);
         return true;
     }
@@ -839,26 +837,12 @@ public sealed partial class Plugin
 
         foreach (WearNTear w in _notifyList)
         {
-            TellSupport(w);
+            _updateSupport(w);
             GroundContacts.Told++;
         }
 
         _notifyList.Clear();
         _areaSeen.Clear();
-    }
-
-    /// <summary>
-    /// Tells a piece about its ground: its support is worked out again now (through the patched
-    /// method, so GroundContacts files it anew).
-    /// </summary>
-    private static void TellSupport(WearNTear w)
-    {
-        if (w == null)
-        {
-            return;
-        }
-
-        _updateSupport(w);
     }
 
     /// <summary>

@@ -433,40 +433,32 @@ namespace VoxelTerrain
             {
                 if (item == null) { continue; }
                 Vector3 pos = item.transform.position;
-                foreach (VoxelZone z in _zones.Values)
+                VoxelZone z = ZoneAt(pos);
+                if (z == null) { continue; }
+                // Below the grid: onto the top. Buried in rock: to the free space above, else the top.
+                float rescue = float.NaN;
+                if (pos.y >= z.Origin.y + 0.5f)
                 {
-                    if (!z.Ready || !z.Contains(new Vector3(pos.x, z.Origin.y + 1f, pos.z))) { continue; }
-                    float rescue = float.NaN;
-                    if (pos.y < z.Origin.y + 0.5f)
-                    {
-                        float top = z.TopAt(pos);
-                        if (!float.IsNaN(top)) { rescue = top + 0.3f; }
-                    }
-                    else if (z.DensityAt(pos) > 0.15f)
-                    {
-                        rescue = z.FreeSpaceAbove(pos, 30f);
-                        if (float.IsNaN(rescue))
-                        {
-                            float top = z.TopAt(pos);
-                            if (!float.IsNaN(top)) { rescue = top + 0.3f; }
-                        }
-                    }
-                    if (!float.IsNaN(rescue))
-                    {
-                        int id = item.GetInstanceID();
-                        _rescuedTimes.TryGetValue(id, out int times);
-                        if (times < 5)
-                        {
-                            _rescuedTimes[id] = times + 1;
-                            Vector3 fixedPos = new Vector3(pos.x, rescue, pos.z);
-                            item.transform.position = fixedPos;
-                            Rigidbody rb = item.GetComponent<Rigidbody>();
-                            if (rb != null) { rb.position = fixedPos; rb.linearVelocity = Vector3.zero; }
-                            _rescues++;
-                            if (times == 4) { Log.LogInfo($"Item {item.name} keeps falling through zone {z.Zone.x},{z.Zone.y}: left where it is"); }
-                        }
-                    }
-                    break;   // only the first zone that holds the point
+                    if (z.DensityAt(pos) <= 0.15f) { continue; }
+                    rescue = z.FreeSpaceAbove(pos, 30f);
+                }
+                if (float.IsNaN(rescue))
+                {
+                    float top = z.TopAt(pos);
+                    if (float.IsNaN(top)) { continue; }
+                    rescue = top + 0.3f;
+                }
+                int id = item.GetInstanceID();
+                _rescuedTimes.TryGetValue(id, out int times);
+                if (times < 5)
+                {
+                    _rescuedTimes[id] = times + 1;
+                    Vector3 fixedPos = new Vector3(pos.x, rescue, pos.z);
+                    item.transform.position = fixedPos;
+                    Rigidbody rb = item.GetComponent<Rigidbody>();
+                    if (rb != null) { rb.position = fixedPos; rb.linearVelocity = Vector3.zero; }
+                    _rescues++;
+                    if (times == 4) { Log.LogInfo($"Item {item.name} keeps falling through zone {z.Zone.x},{z.Zone.y}: left where it is"); }
                 }
             }
         }

@@ -463,6 +463,106 @@ public class JobTests
         finally { dev.Value = false; }
     }
 
+    static float Down(float x, float y, float z) => Physics.Raycast(new Vector3(x, y, z), Vector3.down, out RaycastHit h, 30f) ? h.point.y : float.NaN;
+    static float Up(float x, float y, float z) => Physics.Raycast(new Vector3(x, y, z), Vector3.up, out RaycastHit h, 30f) ? h.point.y : float.NaN;
+
+    // A pit under the player at (10, 10), four swings deep, and a tunnel off its bottom towards +x.
+    static Player PitAndTunnel()
+    {
+        Player p = Host.World(10f, 10f);
+        Voxelize(p);
+        foreach (Vector3 at in new[] { Vector3.zero, Vector3.zero, Vector3.zero, Vector3.zero, new Vector3(11.2f, 58.9f, 10f), new Vector3(12.3f, 58.9f, 10f) })
+        {
+            Dig(p, at == Vector3.zero ? OnGround(10f, 10f) : at);
+            Host.Frames(40);   // the swing ends, the player drops onto the new floor
+        }
+        return p;
+    }
+
+    [Fact]
+    public void StrokesAndDigsLeaveTheGroundTheyAimAt()
+    {
+        // The bedrock 1 m under the zone's lowest ground, far below the tunnel.
+        ConfigEntry<float> depth = Setting("Voxels", "DepthBelowSurface", 100f);
+        depth.Value = 1f;
+        try
+        {
+            Player p = PitAndTunnel();
+            VoxelZone zone = ZoneOf(p.transform.position);
+            float floor = Down(12f, 59f, 10f), ceiling = Up(12f, 59f, 10f);
+            Assert.InRange(ceiling - floor, 1.5f, 2.5f);
+            // A smooth on the tunnel floor moves that floor only, not the ceiling or the ground over it.
+            Assert.True(Use(p, "Hoe", "smooth", new Vector3(12f, floor, 10f)));
+            Assert.True(Host.Until(() => Settled(zone), 10f));
+            Assert.InRange(Up(12f, 59f, 10f), ceiling - 0.05f, ceiling + 0.05f);
+            Assert.InRange(Down(12f, 80f, 10f), 61.9f, 62.1f);
+            // A smooth at the ceiling flattens it and leaves the floor across the tunnel.
+            floor = Down(12.3f, 59f, 10f);
+            Assert.True(Use(p, "Hoe", "smooth", new Vector3(12.3f, Up(12.3f, 59f, 10f), 10f)));
+            Assert.True(Host.Until(() => Settled(zone), 10f));
+            Assert.InRange(Down(12.3f, 59f, 10f), floor - 0.05f, floor + 0.05f);
+            // On the ground 2 m over the tunnel, a smooth leaves the tunnel open.
+            floor = Down(12f, 59f, 10f);
+            p.TeleportTo(OnGround(14f, 10f));
+            Host.Frames(60);
+            Assert.True(Use(p, "Hoe", "smooth", OnGround(12f, 10f)));
+            Assert.True(Host.Until(() => Settled(zone), 10f));
+            Assert.InRange(Down(12f, 59f, 10f), floor - 0.05f, floor + 0.05f);
+            // A level lands flat on its height: one lifted by its offset, one square.
+            foreach (TerrainOp.Settings s in new[] { new TerrainOp.Settings { m_level = true, m_levelOffset = 1f }, new TerrainOp.Settings { m_level = true, m_square = true, m_levelOffset = 0.6f } })
+            {
+                Vector3 at = OnGround(20f, 20f);
+                TerrainOp.Spawn(at, s);
+                Assert.True(Host.Until(() => Settled(zone), 10f));
+                Assert.InRange(Ground(20f, 20f), at.y + s.m_levelOffset - 0.04f, at.y + s.m_levelOffset + 0.04f);
+                Assert.InRange(Ground(21.2f, 20f), at.y + s.m_levelOffset - 0.04f, at.y + s.m_levelOffset + 0.04f);
+            }
+            // A swing at the bedrock that takes nothing away drops no stone.
+            float stone() => (float)AccessTools.Field(typeof(Plugin), "_stoneCarry").GetValue(Host.Plugin)
+                + Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Sum(d => d.m_itemData.m_stack);
+            Vector3 low = Enumerable.Range(0, 1024).Select(i => OnGround(i % 32 * 2f - 31f, i / 32 * 2f - 31f)).OrderBy(v => v.y).First();
+            p.TeleportTo(low);
+            Host.Frames(30);
+            for (int i = 0; ; i++)
+            {
+                Assert.True(i < 6);
+                float was = Ground(low.x, low.z), had = stone();
+                Dig(p, OnGround(low.x, low.z));
+                Host.Frames(40);
+                if (Ground(low.x, low.z) < was - 0.01f) continue;
+                Assert.Equal(had, stone());
+                break;
+            }
+            // The player just over the zone border keeps standing room under a raise from this side.
+            p.TeleportTo(OnGround(32.4f, 10f));
+            Voxelize(p);
+            float under = Ground(32.4f, 10f);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(Use(p, "Hoe", "raise", OnGround(31.7f, 10f)));
+                Assert.True(Host.Until(() => Settled(ZoneOf(p.transform.position)) && Settled(zone), 10f));
+                Host.Frames(30);
+            }
+            Assert.InRange(Ground(32.4f, 10f) - under, 0f, 0.4f);
+        }
+        finally { depth.Value = 100f; }
+    }
+
+    [Fact]
+    public void HoeIsPlacedOnVoxelGroundAndMarksTheWallASmoothFlattens()
+    {
+        Player p = PitAndTunnel();
+        Assert.True(Use(p, "Hoe", "raise", new Vector3(12f, Down(12f, 59f, 10f), 10f)));
+        GameObject marker() => Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).FirstOrDefault(g => g.name == "VoxelTerrain wall marker" && g.activeSelf);
+        Assert.True(p.SelectPiece("smooth"));
+        p.LookAt(new Vector3(10f, 59f, 8f));
+        Host.Frames(2);
+        Assert.NotNull(marker());
+        p.LookAt(OnGround(10.5f, 10f));
+        Host.Frames(2);
+        Assert.Null(marker());
+    }
+
     /// <summary>The game's message display writes "[hud] text" to the console: the last is what the
     /// player was told.</summary>
     sealed class Hud : TextWriter

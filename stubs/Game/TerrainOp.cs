@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using static System.Runtime.CompilerServices.MethodImplOptions;
 
-// A location's levelling: none is placed, and heightmaps ignore it.
+// A location's levelling, which heightmaps apply when they build.
 public class TerrainModifier : MonoBehaviour
 {
     private static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();

@@ -33,11 +33,13 @@ public class WorldGenerator
 {
     public static WorldGenerator instance { get; internal set; }
 
-    // Hills of a few tens of metres over the sea at 30 m; pure, so workers may call it.
+    // Hills of a few tens of metres over the sea at 30 m, sinking into it west of x -150 (the shore near
+    // x -200, zone -3,0); pure, so workers may call it.
     public float GetHeight(float wx, float wy)
     {
         return 52f + 12f * Mathf.Sin(wx * 0.021f) * Mathf.Cos(wy * 0.017f)
-            + 6f * Mathf.Sin(wx * 0.047f + 1.3f) * Mathf.Sin(wy * 0.039f + 0.7f) + 2f * Mathf.Cos((wx - wy) * 0.09f);
+            + 6f * Mathf.Sin(wx * 0.047f + 1.3f) * Mathf.Sin(wy * 0.039f + 0.7f) + 2f * Mathf.Cos((wx - wy) * 0.09f)
+            - Mathf.Min(Mathf.Max(0f, -wx - 150f) * 0.6f, 40f);
     }
 
     public Heightmap.Biome GetBiome(float wx, float wy)
@@ -120,18 +122,18 @@ public class Heightmap : MonoBehaviour
     private void Awake()
     {
         gameObject.layer = LayerMask.NameToLayer("terrain");
-        // A prefab (inactive) is no ground.
-        if (gameObject.activeInHierarchy) s_heightmaps.Add(this);
+        s_heightmaps.Add(this);
     }
 
     private void OnDestroy() => s_heightmaps.Remove(this);
 
-    // The generated ground plus the zone's strokes, then both meshes.
+    // The generated ground, the locations' levelling and the zone's strokes, then both meshes.
     [MethodImpl(NoInlining)]
     public void Regenerate()
     {
         int w1 = m_width + 1;
         HeightmapBuilder.HMBuildData data = HeightmapBuilder.instance.BuildNow(transform.position, m_width, m_scale);
+        foreach (TerrainModifier m in TerrainModifier.GetAllInstances()) Level(data.m_heights, m);
         m_paint = new Color32[w1 * w1];
         TerrainOp.ReadEdits(ZoneSystem.GetZone(transform.position), data.m_heights, m_paint);
         m_heights.Clear();
@@ -158,6 +160,22 @@ public class Heightmap : MonoBehaviour
         filter.sharedMesh = Fill(filter.sharedMesh);
         filter.sharedMesh.colors = Array.ConvertAll(m_colors, c => (Color)c);
         (GetComponent<MeshRenderer>() ?? gameObject.AddComponent<MeshRenderer>()).sharedMaterial = m_material;
+    }
+
+    // Flat at the modifier's height inside its level radius, eased towards it out to its smooth radius.
+    private void Level(float[] heights, TerrainModifier m)
+    {
+        int w1 = m_width + 1;
+        float half = m_width * m_scale * 0.5f;
+        Vector3 p = m.transform.position, c = transform.position;
+        for (int i = 0; i < heights.Length; i++)
+        {
+            float dx = c.x - half + i % w1 * m_scale - p.x, dz = c.z - half + i / w1 * m_scale - p.z;
+            float d = m.m_square ? Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dz)) : Mathf.Sqrt(dx * dx + dz * dz);
+            if (m.m_level && d <= m.m_levelRadius) heights[i] = p.y + m.m_levelOffset;
+            else if (m.m_smooth && d < m.m_smoothRadius)
+                heights[i] = Mathf.Lerp(heights[i], p.y + m.m_levelOffset, Mathf.Pow(1f - d / m.m_smoothRadius, m.m_smoothPower));
+        }
     }
 
     // Two triangles per cell, facing up, in local space.
@@ -217,14 +235,23 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeArea = 1;
     private readonly Dictionary<Vector2s, GameObject> m_zones = new Dictionary<Vector2s, GameObject>();
     private Heightmap m_distant;
+    private Material m_water;
 
     private void Awake()
     {
         instance = this;
+        // A prefab asset: active, but no ground of the world.
         m_zonePrefab = new GameObject("_ZonePrefab");
-        m_zonePrefab.SetActive(false);
         m_zonePrefab.transform.SetParent(transform, false);
         m_zonePrefab.AddComponent<Heightmap>().m_material = new Material(Shader.Find("Custom/Heightmap")) { name = "terrain" };
+        Heightmap.Loaded.Remove(m_zonePrefab.GetComponent<Heightmap>());
+        m_water = new Material(Shader.Find("Custom/Water")) { name = "water" };
+        m_water.SetFloatArray("_depth", new float[4]);
+        // One location, two zones east of the start: the scene knows its prefab, so its zone waits for it.
+        GameObject location = StandInWorld.Spawn("Location", new Vector3(128f, WorldGenerator.instance.GetHeight(128f, 0f), 0f));
+        ZNetScene.instance.m_namedPrefabs["Location".GetStableHashCode()] = location;
+        location.AddComponent<ZNetView>();
+        location.AddComponent<LocationProxy>();
     }
 
     private void OnDestroy() => instance = null;
@@ -279,6 +306,7 @@ public class ZoneSystem : MonoBehaviour
         water.transform.localPosition = Vector3.up * m_waterLevel;
         var wv = water.AddComponent<WaterVolume>();
         wv.m_waterSurface = water.AddComponent<MeshRenderer>();
+        wv.m_waterSurface.sharedMaterial = m_water;
         wv.m_heightmap = hm;
         return zone;
     }
@@ -359,9 +387,31 @@ public class WaterVolume : MonoBehaviour
     }
 }
 
+// A location: its objects (a levelling of the ground) spawn a second after its zone loads, and go with it.
 public class LocationProxy : MonoBehaviour
 {
-#pragma warning disable CS0169, CS0649
-    // No location waits to spawn here.
-    private bool m_locationNeedsSpawn;
+    private bool m_locationNeedsSpawn = true;
+    private float m_loadedFor;
+    private GameObject m_spawned;
+
+    private void Update()
+    {
+        bool loaded = ZoneSystem.instance.IsZoneLoaded(ZoneSystem.GetZone(transform.position));
+        m_loadedFor = loaded ? m_loadedFor + Time.deltaTime : 0f;
+        if (!loaded && m_spawned != null)
+        {
+            Destroy(m_spawned);
+            m_locationNeedsSpawn = true;
+        }
+        if (!m_locationNeedsSpawn || m_loadedFor < 1f) return;
+        m_locationNeedsSpawn = false;
+        m_spawned = new GameObject("Levelling");
+        m_spawned.transform.SetParent(transform, false);
+        var m = m_spawned.AddComponent<TerrainModifier>();
+        m.m_level = m.m_smooth = true;
+        m.m_levelRadius = 8f;
+        m.m_smoothRadius = 16f;
+        // Its heightmap takes the levelling in.
+        Heightmap.FindHeightmap(transform.position)?.Regenerate();
+    }
 }

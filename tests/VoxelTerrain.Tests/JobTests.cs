@@ -195,30 +195,30 @@ public class JobTests
     [Fact]
     public void WorldModeBuildsTheZonesAroundAndIsRememberedAfterARestart()
     {
-        // Near a corner, with the zones within 10 m of their edge built: the four around it.
-        ConfigEntry<float> near = Setting("Voxels", "ActiveDistance", 96f);
+        // Near a corner: the four around it, and farther zones before the game loads them (provisional).
         Vector2s[] four = { new(0, 0), new(1, 0), new(0, 1), new(1, 1) };
-        try
-        {
-            near.Value = 10f;
-            Host.World(28f, 28f, "worldmode");
-            Key(KeyCode.Home, KeyCode.LeftShift);
-            Assert.StartsWith("Voxel terrain ON", Said);
-            Assert.True(Host.Until(() => four.All(id => Settled(Zones.GetValueOrDefault(id))), 20f));
-            Assert.Equal(four.Length, Zones.Count);
-            StandInWorld.Destroy();
-            Host.Frames(10);
-            StandInWorld.Create("worldmode", true, new Vector3(28f, 0f, 28f));
-            Assert.True(Host.Until(() => four.All(id => Settled(Zones.GetValueOrDefault(id))), 20f));
-            Assert.Equal("Voxel zone 0,0: 0 digs, world mode on", Assert.Single(GUI.Drawn));
-            // Off again: the zones dug in stay voxel, the rest go back to the game's terrain.
-            Dig(Player.m_localPlayer, OnGround(29f, 26.5f));
-            VoxelZone dug = Zones[four[0]];
-            Key(KeyCode.Home, KeyCode.LeftShift);
-            Assert.StartsWith("Voxel terrain OFF", Said);
-            Assert.Same(dug, Assert.Single(Zones.Values));
-        }
-        finally { near.Value = 96f; }
+        Vector2s location = new(2, 0);
+        Player p = Host.World(28f, 28f, "worldmode");
+        Key(KeyCode.Home, KeyCode.LeftShift);
+        Assert.StartsWith("Voxel terrain ON", Said);
+        Assert.True(Host.Until(() => four.All(id => Settled(Zones.GetValueOrDefault(id))) && Zones.ContainsKey(location), 20f));
+        Assert.False(ZoneSystem.instance.IsZoneLoaded(location));
+        // Once the game loads it, the location's levelling changes its ground: rebuilt.
+        VoxelZone provisional = Zones[location];
+        p.TeleportTo(OnGround(60f, 28f));
+        Assert.True(Host.Until(() => Zones.GetValueOrDefault(location) is VoxelZone z && z != provisional && Settled(z), 20f));
+        p.TeleportTo(OnGround(28f, 28f));
+        StandInWorld.Destroy();
+        Host.Frames(10);
+        StandInWorld.Create("worldmode", true, new Vector3(28f, 0f, 28f));
+        Assert.True(Host.Until(() => four.All(id => Settled(Zones.GetValueOrDefault(id))), 20f));
+        Assert.Equal("Voxel zone 0,0: 0 digs, world mode on", Assert.Single(GUI.Drawn));
+        // Off again: the zones dug in stay voxel, the rest go back to the game's terrain.
+        Dig(Player.m_localPlayer, OnGround(29f, 26.5f));
+        VoxelZone dug = Zones[four[0]];
+        Key(KeyCode.Home, KeyCode.LeftShift);
+        Assert.StartsWith("Voxel terrain OFF", Said);
+        Assert.Same(dug, Assert.Single(Zones.Values));
     }
 
     [Fact]

@@ -188,13 +188,14 @@ string[] State()
     GameObject root = Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).FirstOrDefault(g => g.name == $"VoxelZone {id.x},{id.y}");
     int verts = root == null ? 0 : root.GetComponentsInChildren<MeshFilter>(false).Sum(f => f.sharedMesh != null ? f.sharedMesh.vertexCount : 0);
     bool ready = z != null && (bool)z.GetType().GetProperty("Ready").GetValue(z);
+    ItemDrop[] drops = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
     return new[]
     {
         $"zone {id.x},{id.y}",
         "voxel " + (z == null ? "no" : ready ? "ready" : "building"),
         "digs " + (z == null ? 0 : ((ICollection)z.GetType().GetProperty("Edits").GetValue(z)).Count),
         "verts " + verts,
-        "drops " + Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Length,
+        "drops " + drops.Length + string.Concat(drops.Select(d => $" at {d.transform.position.y:0.0} m")),
         $"hp {p.m_health:0}",
         $"carry {p.GetMaxCarryWeight():0.0}",
     };

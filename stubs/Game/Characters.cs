@@ -377,7 +377,12 @@ public class Skills : MonoBehaviour
     public void RaiseSkill(SkillType type, float value)
     {
         SkillDef def = IsSkillValid(type) ? GetSkillDef(type) : null;
-        if (def != null) m_levels[type] = Mathf.Min(100f, GetSkillLevel(type) + value * def.m_increseStep);
+        if (def == null) return;
+        float was = GetSkillLevel(type);
+        m_levels[type] = Mathf.Min(100f, was + value * def.m_increseStep);
+        // A whole level gained is shown, with the skill's icon.
+        if ((int)m_levels[type] > (int)was)
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, $"{Localization.instance.Word("skill_" + type.ToString().ToLower())} level {(int)m_levels[type]} (icon {def.m_icon?.name})");
     }
 
     [MethodImpl(NoInlining)]

@@ -40,6 +40,7 @@ public class ItemDrop : MonoBehaviour
         drop.m_itemData.m_shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
         drop.m_itemData.m_stack = stack;
         drop.m_body = drop.gameObject.AddComponent<Rigidbody>();
+        drop.gameObject.AddComponent<Floating>();
         s_instances.Add(drop);
         return drop;
     }
@@ -64,6 +65,7 @@ public class ObjectDB : MonoBehaviour
     {
         instance = this;
         Item("Stone", 0f, null);
+        Item("BeltStrength", 0f, null);
         Item("PickaxeAntler", 20f, null);
         Item("Hoe", 0f, Table(PiecePrefab("raise", new TerrainOp.Settings { m_raise = true, m_raiseRadius = 1.5f, m_raiseDelta = 0.5f }),
             PiecePrefab("mud_road", new TerrainOp.Settings { m_level = true, m_smooth = true, m_paintCleared = true }),

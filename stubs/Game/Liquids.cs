@@ -192,4 +192,11 @@ public class Floating : MonoBehaviour
         if (type == LiquidType.Water) m_waterLevel = level;
     }
 
+    // Handed the water level each frame, as characters are; under it, it rises at 1 m/s to float there.
+    private void Update()
+    {
+        SetLiquidLevel(GetLiquidLevel(transform.position, 1f, LiquidType.Water), LiquidType.Water, null);
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body != null && transform.position.y < m_waterLevel) body.linearVelocity = new Vector3(body.linearVelocity.x, 1f, body.linearVelocity.z);
+    }
 }

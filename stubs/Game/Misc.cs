@@ -40,6 +40,7 @@ public class Localization
     }
 
     private void AddWord(string key, string value) => m_words[key] = value;
+    internal string Word(string key) => m_words.TryGetValue(key, out string w) ? w : key;
 }
 
 public static class PlatformPrefs

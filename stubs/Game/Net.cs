@@ -125,12 +125,15 @@ public class ZDOMan
 
 public class ZNetView : MonoBehaviour
 {
+    // A kept object's ZDO, for the view the scene spawns next.
+    internal static ZDO s_spawnZdo;
     private ZDO m_zdo;
 
     private void Awake()
     {
         if (ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.GetStableHashCode());
+        m_zdo = s_spawnZdo ?? ZDOMan.instance.CreateNewZDO(transform.position, gameObject.name.GetStableHashCode());
+        s_spawnZdo = null;
         ZNetScene.instance?.m_instances.Add(m_zdo, this);
     }
 
@@ -147,9 +150,35 @@ public class ZNetScene : MonoBehaviour
     // What it can spawn from ZDOs, by name hash.
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    // Stand-in: what builds each prefab at a point, as nothing copies objects here.
+    private readonly Dictionary<int, Action<Vector3>> m_builders = new Dictionary<int, Action<Vector3>>();
+    private readonly List<ZDO> m_near = new List<ZDO>();
 
     private void Awake() => instance = this;
     private void OnDestroy() => instance = null;
+
+    internal void AddPrefab(string name, Action<Vector3> build)
+    {
+        var prefab = new GameObject(name);
+        prefab.SetActive(false);
+        prefab.transform.SetParent(transform, false);
+        m_namedPrefabs[name.GetStableHashCode()] = prefab;
+        m_builders[name.GetStableHashCode()] = build;
+    }
+
+    // Kept objects come back once their zone has loaded.
+    private void Update()
+    {
+        ZoneSystem zs = ZoneSystem.instance;
+        m_near.Clear();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(ZNet.instance.GetReferencePosition()), new SimulationDistance(zs.m_activeArea, 0, false), m_near, null);
+        foreach (ZDO zdo in m_near)
+            if (m_builders.TryGetValue(zdo.GetPrefab(), out Action<Vector3> build) && FindInstance(zdo) == null && zs.IsZoneLoaded(zdo.GetSector()))
+            {
+                ZNetView.s_spawnZdo = zdo;
+                build(zdo.m_position);
+            }
+    }
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) ? p : null;
     public ZNetView FindInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out ZNetView v) ? v : null;

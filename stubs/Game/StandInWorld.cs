@@ -5,6 +5,9 @@ using UnityEngine;
 public static class StandInWorld
 {
     private static readonly Dictionary<string, PlayerProfile> s_profiles = new Dictionary<string, PlayerProfile>();
+    // The world's objects by world name, as its save keeps them across a restart.
+    private static readonly Dictionary<string, ZDOMan> s_saves = new Dictionary<string, ZDOMan>();
+    private static Material[] s_materials;
 
     // Everything of the world hangs under it, so Destroy takes it all.
     public static GameObject Root { get; private set; }
@@ -18,10 +21,15 @@ public static class StandInWorld
         WorldGenerator.instance = new WorldGenerator();
         HeightmapBuilder.instance = new HeightmapBuilder(WorldGenerator.instance);
         _ = Localization.instance;   // the game's words come up (SetupLanguage) on first use
-        ZDOMan.instance = new ZDOMan();
+        // A client's objects come from its host.
+        ZDOMan.instance = server && s_saves.TryGetValue(worldName, out ZDOMan kept) ? kept : new ZDOMan();
+        if (server) s_saves[worldName] = ZDOMan.instance;
         ZRoutedRpc.instance = new ZRoutedRpc();
+        // Blank stand-ins of the game's materials that the plug-in looks up by name.
+        if (s_materials == null || s_materials[0] == null)
+            s_materials = new[] { new Material(Shader.Find("Custom/Trilinearmap")) { name = "rock_internal" }, new Material(Shader.Find("Standard")) { name = "cliff" } };
         Root.AddComponent<ZNet>().Init(worldName, server);
-        Root.AddComponent<ZNetScene>();
+        Root.AddComponent<ZNetScene>().AddPrefab("TarPit", p => TarPit(p));
         Root.AddComponent<ZoneSystem>();
         Root.AddComponent<ObjectDB>();
         Root.AddComponent<ClutterSystem>();
@@ -57,6 +65,12 @@ public static class StandInWorld
     public static LiquidVolume MakeTarPit(Vector3 center)
     {
         TerrainOp.Spawn(center, new TerrainOp.Settings { m_raise = true, m_raiseRadius = 4f, m_raiseDelta = -1.5f });
+        return TarPit(center);
+    }
+
+    // The pit alone: made, or back from its kept ZDO.
+    private static LiquidVolume TarPit(Vector3 center)
+    {
         GameObject pit = Spawn("TarPit", center);
         pit.AddComponent<ZNetView>();
         pit.AddComponent<MeshFilter>();

@@ -25,6 +25,7 @@ public class CarrySkillTests
         Assert.True((bool)AccessTools.Method(typeof(Skills), "IsSkillValid").Invoke(s, new object[] { CarrySkill.Skill }));
         var def = (Skills.SkillDef)AccessTools.Method(typeof(Skills), "GetSkillDef").Invoke(s, new object[] { CarrySkill.Skill });
         Assert.Equal(CarrySkill.Skill, def.m_skill);
+        Assert.Equal("BeltStrength", def.m_icon.name);
 
         float before = p.GetMaxCarryWeight();
         p.RaiseSkill(CarrySkill.Skill, 50f);

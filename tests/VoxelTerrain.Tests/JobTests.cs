@@ -159,6 +159,8 @@ public class JobTests
     public void DugZoneLoadsAgainWithItsDigsAfterARestart()
     {
         Player p = Host.World(10f, 10f, "restart");
+        // An old hoe dip of the game's, kept by the world across the restart.
+        TerrainOp.Spawn(OnGround(16f, 6f), new TerrainOp.Settings { m_raise = true, m_raiseRadius = 4f, m_raiseDelta = -1.5f });
         Voxelize(p);
         Vector3 at = OnGround(11.5f, 10f);
         Dig(p, at);
@@ -173,6 +175,7 @@ public class JobTests
         Assert.True(Host.Until(() => Settled(ZoneOf(at)), 10f));
         Assert.Equal('S', Assert.Single(ZoneOf(at).Edits).Kind);
         Assert.Equal(pit, Ground(at.x, at.z), 2);
+        Assert.True(Ground(16f, 6f) < WorldGenerator.instance.GetHeight(16f, 6f) - 1.4f);
     }
 
     [Fact]
@@ -325,6 +328,10 @@ public class JobTests
         Assert.Null(ZoneOf(outside));
         Assert.Equal(30f, Floating.GetLiquidLevel(outside, 1f, LiquidType.Water));
         Assert.Equal(-10000f, Floating.GetLiquidLevel(under, 1f, LiquidType.Water));
+        // A stone down there is handed no water either.
+        Floating stone = ItemDrop.Drop(ObjectDB.instance.GetItemPrefab("Stone"), under, 1).GetComponent<Floating>();
+        stone.SetLiquidLevel(30f, LiquidType.Water, null);
+        Assert.Equal(-10000f, AccessTools.FieldRefAccess<Floating, float>("m_waterLevel")(stone));
         // The sea's surface over ground that stands above it all shows only in digs: hidden.
         Assert.All(WaterVolume.Instances, w => Assert.Equal(ZoneSystem.GetZone(w.transform.position) != z.Zone, w.m_waterSurface.enabled));
     }
@@ -348,6 +355,14 @@ public class JobTests
         Dig(p, at);
         Host.Frames(30);
         Assert.True(Depth() > before + 0.5f);
+        // Saved on the pit's ZDO, which the world keeps: its levels are read back after a restart.
+        float dug = Depth();
+        string world = ZNet.instance.GetWorld().m_name;
+        StandInWorld.Destroy();
+        Host.Frames(10);
+        StandInWorld.Create(world, true, new Vector3(10f, 0f, 10f));
+        Assert.True(Host.Until(() => TarFix.Status().Contains("loaded from their own save 1") && Settled(ZoneOf(at)), 10f));
+        Assert.InRange(Depth(), dug - 0.2f, dug + 0.2f);
     }
 
     [Fact]

@@ -35,8 +35,8 @@ for (string line; (line = input.ReadLine()) != null;)
     string[] a = line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
     if (a.Length == 0) continue;
     Console.WriteLine("> " + string.Join(" ", a));
-    // A player to play with: the game spawns one once its zone has loaded.
-    for (int i = 0; i < 600 && Player.m_localPlayer == null; i++) Frame();
+    // A player to play with: the game spawns one once its zone has loaded (a dedicated host has none).
+    for (int i = 0; i < 600 && Player.m_localPlayer == null && a[0] != "dedicated" && !ZNet.instance.IsDedicated(); i++) Frame();
     string[] before = State();
     try
     {
@@ -115,12 +115,13 @@ void Run(string[] a)
             Frames(60);
             break;
         case "restart":   // save, unload, load again
-            Load(ZNet.instance.IsServer());
+            Load(ZNet.instance.IsServer(), ZNet.instance.IsDedicated());
             break;
         case "host":   // host PORT / join PORT: play with another example process
         case "join":
+        case "dedicated":   // dedicated PORT: a host with no player; `frames N` serves its clients
             ZNet.m_port = int.Parse(a[1]);
-            Load(a[0] == "host");
+            Load(a[0] != "join", a[0] == "dedicated");
             break;
         default:
             Console.WriteLine("? unknown command");
@@ -153,11 +154,12 @@ void Use(string tool, string piece, Vector3 point)
 }
 
 // Log out to the menu, where the plug-in unloads, and load the world again.
-void Load(bool server)
+void Load(bool server, bool dedicated = false)
 {
     StandInWorld.Destroy();
     Frames(10);
     StandInWorld.Create(World, server);
+    ZNet.instance.m_dedicated = dedicated;
 }
 
 void Frames(int n)

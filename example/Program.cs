@@ -63,7 +63,8 @@ void Run(string[] a)
             Frames(1);
             break;
         case "probe":   // probe X Y Z: the ground under that point and the rock over it
-            bool down = Physics.Raycast(At(a, 1), Vector3.down, out RaycastHit d, 50f), up = Physics.Raycast(At(a, 1), Vector3.up, out RaycastHit u, 50f);
+            Vector3 probe = At(a, 1);
+            bool down = Physics.Raycast(probe, Vector3.down, out RaycastHit d, 50f), up = Physics.Raycast(probe, Vector3.up, out RaycastHit u, 50f);
             Console.WriteLine($"  ground {(down ? d.point.y.ToString("0.00") : "none")}, rock over {(up ? u.point.y.ToString("0.00") : "none")}");
             break;
         case "frames":   // frames N

@@ -506,23 +506,30 @@ public class JobTests
             VoxelZone zone = ZoneOf(p.transform.position);
             float floor = Down(12f, 59f, 10f), ceiling = Up(12f, 59f, 10f);
             Assert.InRange(ceiling - floor, 1.5f, 2.5f);
-            // A smooth on the tunnel floor moves that floor only, not the ceiling or the ground over it.
+            float wide() => (Physics.Raycast(new Vector3(12f, 59f, 10f), Vector3.forward, out RaycastHit a, 5f) ? a.point.z : float.NaN)
+                - (Physics.Raycast(new Vector3(12f, 59f, 10f), -Vector3.forward, out RaycastHit b, 5f) ? b.point.z : float.NaN);
+            float width = wide();
+            // A smooth on the tunnel floor moves that floor only, not the walls, the ceiling or the ground over it.
             Assert.True(Use(p, "Hoe", "smooth", new Vector3(12f, floor, 10f)));
             Assert.True(Host.Until(() => Settled(zone), 10f));
             Assert.InRange(Up(12f, 59f, 10f), ceiling - 0.05f, ceiling + 0.05f);
             Assert.InRange(Down(12f, 80f, 10f), 61.9f, 62.1f);
+            Assert.InRange(wide(), width - 0.05f, width + 0.05f);
             // A smooth at the ceiling flattens it and leaves the floor across the tunnel.
             floor = Down(12.3f, 59f, 10f);
             Assert.True(Use(p, "Hoe", "smooth", new Vector3(12.3f, Up(12.3f, 59f, 10f), 10f)));
             Assert.True(Host.Until(() => Settled(zone), 10f));
             Assert.InRange(Down(12.3f, 59f, 10f), floor - 0.05f, floor + 0.05f);
-            // On the ground 2 m over the tunnel, a smooth leaves the tunnel open.
+            // On the ground 2 m over the tunnel, a smooth leaves the tunnel open. The pit floor 1 m off
+            // goes its share of the way up in its own column: (1 - 1 / r) ^ power, r 2 and power 3.
             floor = Down(12f, 59f, 10f);
+            float pit = zone.TopAt(new Vector3(11f, 0f, 10f)), aim = Ground(12f, 10f);
             p.TeleportTo(OnGround(14f, 10f));
             Host.Frames(60);
             Assert.True(Use(p, "Hoe", "smooth", OnGround(12f, 10f)));
             Assert.True(Host.Until(() => Settled(zone), 10f));
             Assert.InRange(Down(12f, 59f, 10f), floor - 0.05f, floor + 0.05f);
+            Assert.InRange(zone.TopAt(new Vector3(11f, 0f, 10f)) - pit, 0.125f * (aim - pit) - 0.1f, 0.125f * (aim - pit) + 0.1f);
             // A level lands flat on its height: one lifted by its offset, one square.
             foreach (TerrainOp.Settings s in new[] { new TerrainOp.Settings { m_level = true, m_levelOffset = 1f }, new TerrainOp.Settings { m_level = true, m_square = true, m_levelOffset = 0.6f } })
             {

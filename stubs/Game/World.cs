@@ -248,10 +248,12 @@ public class ZoneSystem : MonoBehaviour
         m_water = new Material(Shader.Find("Custom/Water")) { name = "water" };
         m_water.SetFloatArray("_depth", new float[4]);
         // One location, two zones east of the start: the scene knows its prefab, so its zone waits for it.
-        GameObject location = StandInWorld.Spawn("Location", new Vector3(128f, WorldGenerator.instance.GetHeight(128f, 0f), 0f));
-        ZNetScene.instance.m_namedPrefabs["Location".GetStableHashCode()] = location;
-        location.AddComponent<ZNetView>();
-        location.AddComponent<LocationProxy>();
+        // Its record is made once; the scene builds it from the record (a saved world's too) once its zone loads.
+        ZNetScene.instance.AddPrefab("Location", p => StandInWorld.Spawn("Location", p).AddComponent<ZNetView>().gameObject.AddComponent<LocationProxy>());
+        var at = new Vector3(128f, WorldGenerator.instance.GetHeight(128f, 0f), 0f);
+        var kept = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(GetZone(at), new SimulationDistance(0, 0, false), kept, null);
+        if (!kept.Exists(z => z.GetPrefab() == "Location".GetStableHashCode())) ZDOMan.instance.CreateNewZDO(at, "Location".GetStableHashCode());
     }
 
     private void OnDestroy() => instance = null;

@@ -126,7 +126,8 @@ namespace VoxelTerrain
             // and the pit stays blind so no tar flows. With 121 heights that means 109 or more
             // still unset.
             if (unknown * 10 >= heights.Count * 9) { _waited++; return; }
-            Levels(__instance);
+            // the game's mesh lock keeps the flow on its worker thread out while columns are read
+            lock (_lock(__instance)) Levels(__instance);
             lock (_blind) _blind.Remove(__instance);
         }
 
@@ -487,7 +488,9 @@ namespace VoxelTerrain
             // Returning false skips the game's own UpdateLiquid in every case, blind or not. A pit
             // with no store just holds still.
             if (st == null || !st.Read) return false;
-            if (Flow(__instance, st))
+            bool moved;
+            lock (_lock(__instance)) moved = Flow(__instance, st);
+            if (moved)
             {
                 _dirty(__instance) = true;
                 st.SaveDirty = true;

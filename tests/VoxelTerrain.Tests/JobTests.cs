@@ -363,6 +363,21 @@ public class JobTests
         StandInWorld.Create(world, true, new Vector3(10f, 0f, 10f));
         Assert.True(Host.Until(() => TarFix.Status().Contains("loaded from their own save 1") && Settled(ZoneOf(at)), 10f));
         Assert.InRange(Depth(), dug - 0.2f, dug + 0.2f);
+        // The game flows its pits on a worker thread while the main thread reads their columns again:
+        // a second dig is read while the tar flows into it, and no tar is lost or made.
+        var levels = (System.Collections.IDictionary)AccessTools.Field(typeof(TarFix), "_levels").GetValue(null);
+        LiquidVolume pit = levels.Keys.Cast<LiquidVolume>().Single();
+        float Total() => Traverse.Create(levels[pit]).Field<float[]>("D").Value.Sum();
+        float total = Total();
+        var flow = AccessTools.MethodDelegate<Action<LiquidVolume>>(AccessTools.Method(typeof(LiquidVolume), "UpdateLiquid"));
+        bool done = false;
+        var worker = new Thread(() => { while (!Volatile.Read(ref done)) flow(pit); });
+        worker.Start();
+        Dig(Player.m_localPlayer, OnGround(12.5f, 10f));
+        Host.Frames(30);
+        Volatile.Write(ref done, true);
+        worker.Join();
+        Assert.InRange(Total(), total - 0.01f, total + 0.01f);
     }
 
     [Fact]

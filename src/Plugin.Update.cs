@@ -16,6 +16,7 @@ using Object = UnityEngine.Object;
 
 namespace VoxelTerrain
 {
+    // The frame (Update, the profile line, the spawn and loading holds) and the zone scan and parking.
     public sealed partial class Plugin : BaseUnityPlugin
     {
         private void Update()

@@ -12,6 +12,7 @@ using UnityEngine.Rendering;
 
 namespace VoxelTerrain;
 
+// Zone activation and looks, and the game patches: water, spawning, ground probes, terrain ops, building.
 public sealed partial class Plugin : BaseUnityPlugin
 {
     private void AttachLoaded()

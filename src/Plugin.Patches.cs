@@ -57,7 +57,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                 && ZoneSystem.instance.IsZoneLoaded(zone.Zone)
                 && ZoneObjectsReady(zone.Zone))
             {
-                long evalTo = ScanT();
+                long evalT0 = ScanT();
                 try
                 {
                 OwnZone final = OwnZoneReady(zone.Zone);
@@ -79,7 +79,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     + "location levelling " + (maxDiff > 0.01f
                         ? $"changes the ground by up to {maxDiff:0.00} m, rebuilt" : "matches, kept"));
                 }
-                finally { AttachAdd(4, evalTo); }
+                finally { AttachAdd(4, evalT0); }
             }
         }
         // Levelling rebuilds go last: the old mesh is parked until its

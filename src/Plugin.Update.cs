@@ -833,7 +833,7 @@ namespace VoxelTerrain
                 VoxelZone.ProfStart = VoxelZone.ProfEnsure = 0f;
             VoxelZone.ProfUploads = VoxelZone.ProfColliders = 0;
             bool terrainOpen = true;
-            Vector2s spawn = ZNet.instance != null ? ZoneSystem.GetZone(ZNet.instance.GetReferencePosition())
+            Vector2s referenceZone = ZNet.instance != null ? ZoneSystem.GetZone(ZNet.instance.GetReferencePosition())
                                                    : ZoneSystem.GetZone(camPos);
             Vector2s camZone = ZoneSystem.GetZone(camPos);
             Vector2s playerZone = Player.m_localPlayer != null
@@ -844,13 +844,14 @@ namespace VoxelTerrain
                 zone.CheckBorders();
                 // Chebyshev distance in zones: the larger of the x and y gaps. Example: an offset
                 // of (2, -3) gives 3, which still gets colliders.
-                int chebyshev = Mathf.Max(Mathf.Abs(zone.Zone.x - spawn.x), Mathf.Abs(zone.Zone.y - spawn.y));
+                int chebyshevReference = Mathf.Max(Mathf.Abs(zone.Zone.x - referenceZone.x),
+                                                   Mathf.Abs(zone.Zone.y - referenceZone.y));
                 int chebyshevCam = Mathf.Max(Mathf.Abs(zone.Zone.x - camZone.x), Mathf.Abs(zone.Zone.y - camZone.y));
                 int chebyshevPlayer = Mathf.Max(Mathf.Abs(zone.Zone.x - playerZone.x),
                                                 Mathf.Abs(zone.Zone.y - playerZone.y));
                 // Colliders only within 3 zones of the reference point, the
                 // camera or the player.
-                zone.NeedColliders = Mathf.Min(chebyshev, Mathf.Min(chebyshevCam, chebyshevPlayer)) <= 3;
+                zone.NeedColliders = Mathf.Min(chebyshevReference, Mathf.Min(chebyshevCam, chebyshevPlayer)) <= 3;
                 float dist = EdgeDistance(zone.Zone, camPos);
                 // The 80 m and 64 m thresholds form a band between them, so a zone near one edge
                 // does not switch LOD back and forth each frame.

@@ -253,33 +253,33 @@ namespace VoxelTerrain
                 Vector3 q = Vector3.Cross(cellVert[c1] - cellVert[c0], cellVert[c2] - cellVert[c0]);
                 // Upward-facing quads that lie on the terrain surface go to the
                 // grass section.
-                bool nearVertical = q.normalized.y > 0.55f;
+                bool isTop = q.normalized.y > 0.55f;
                 bool deep = false;
                 if (surfaceAt != null)
                 {
                     Vector3 mid = (cellVert[c0] + cellVert[c1] + cellVert[c2] + cellVert[c3]) * 0.25f;
                     // Positive gap means the quad's midpoint lies below surfaceAt.
                     float gap = surfaceAt(mid.x, mid.z) - mid.y;
-                    if (nearVertical) nearVertical = Mathf.Abs(gap) <= surfaceTolerance;
+                    if (isTop) isTop = Mathf.Abs(gap) <= surfaceTolerance;
                     // With soilDepth of 0 or less the boundary is 0, so only quads above the
                     // surface count as deep.
                     deep = gap < SoilBoundary(mid, soilDepth);
                     // Soil must never start right at the surface: that is a brown
                     // skirt on every cliff edge.
-                    if (!nearVertical && deep && gap < 0.6f) nearVertical = true;
+                    if (!isTop && deep && gap < 0.6f) isTop = true;
                     // Within an open dig's depth the ground reads as surface, not as
                     // wall or soil.
-                    if (!nearVertical && openDigDepth > 0f && gap <= openDigDepth) { nearVertical = true; deep = false; }
+                    if (!isTop && openDigDepth > 0f && gap <= openDigDepth) { isTop = true; deep = false; }
                 }
                 // Section priority: soil, then grass, then rock wall.
-                if (!nearVertical && deep)
+                if (!isTop && deep)
                 {
                     // Give soil a crisp material boundary instead of blending it into grass.
                     int d0 = Dirt(c0), d1 = Dirt(c1), d2 = Dirt(c2), d3 = Dirt(c3);
                     o.DirtTris.Add(d0); o.DirtTris.Add(d1); o.DirtTris.Add(d2);
                     o.DirtTris.Add(d0); o.DirtTris.Add(d2); o.DirtTris.Add(d3);
                 }
-                else if (nearVertical)
+                else if (isTop)
                 {
                     int v0 = Top(c0), v1 = Top(c1), v2 = Top(c2), v3 = Top(c3);
                     o.TopTris.Add(v0); o.TopTris.Add(v1); o.TopTris.Add(v2);

@@ -34,9 +34,9 @@ namespace VoxelTerrain
         private static readonly HashSet<LiquidVolume> _blind = new HashSet<LiquidVolume>();
         private static long _waited, _refilled, _moves, _loaded, _converted;
         // read from other threads only under their own lock
-        private static readonly Dictionary<LiquidVolume, Levels4> _levels = new Dictionary<LiquidVolume, Levels4>();
-        private static readonly Dictionary<LiquidVolume, Levels4> _shared = new Dictionary<LiquidVolume, Levels4>();
-        private static readonly Dictionary<LiquidVolume, Drawn4> _drawn = new Dictionary<LiquidVolume, Drawn4>();
+        private static readonly Dictionary<LiquidVolume, PitLevels> _levels = new Dictionary<LiquidVolume, PitLevels>();
+        private static readonly Dictionary<LiquidVolume, PitLevels> _shared = new Dictionary<LiquidVolume, PitLevels>();
+        private static readonly Dictionary<LiquidVolume, PitDrawing> _drawn = new Dictionary<LiquidVolume, PitDrawing>();
         internal static bool DebugLog = false;
         private static int _lastLookCol = -1;
 
@@ -153,7 +153,7 @@ namespace VoxelTerrain
 
         // Reads one column's floors top-down, each with its ceiling, and moves the tar it held onto the
         // new floor nearest at or below its old one
-        private static void ReadColumn(LiquidVolume lv, Levels4 st, int i, int w)
+        private static void ReadColumn(LiquidVolume lv, PitLevels st, int i, int w)
         {
             float maxDepth = lv.m_maxDepth;
             float hw = lv.m_width * lv.m_scale * 0.5f;
@@ -227,13 +227,13 @@ namespace VoxelTerrain
         {
             int width = lv.m_width + 1;
             int count = width * width;
-            Levels4 st;
+            PitLevels st;
             // The store is rebuilt when the grid size changed, because every index is z * (m_width
             // + 1) + x and a stale store would put columns in the wrong place. A new store is
             // unread, so it is read whole again.
             if (!_levels.TryGetValue(lv, out st) || st.Count.Length != count)
             {
-                st = new Levels4
+                st = new PitLevels
                 {
                     Floor = new float[count * K], Ceil = new float[count * K], D = new float[count * K],
                     Count = new byte[count]
@@ -349,7 +349,7 @@ namespace VoxelTerrain
 
         // Tar the game already holds is taken over: its total is shared evenly over the grounded columns of
         // the pit's middle (m_initialArea across), each poured onto the floor nearest the game's height there
-        private static void FromGame(LiquidVolume lv, Levels4 st)
+        private static void FromGame(LiquidVolume lv, PitLevels st)
         {
             var heights = _heights(lv);
             var depths = _depths(lv);
@@ -359,11 +359,11 @@ namespace VoxelTerrain
             float old = 0f;
             for (int i = 0; i < depths.Count; i++) old += Mathf.Max(0f, depths[i]);
             if (old <= 0f) return;
-            int nVerts = lv.m_width, grid = nVerts + 1;
+            int cells = lv.m_width, grid = cells + 1;
             // The middle block runs from half - span to half + span on each axis. With m_width 20
             // and m_initialArea 6 that is columns 7..13, so 7x7 = 49 columns, each taking
             // total/49. Edge columns and columns without a floor are left out.
-            int half = nVerts / 2, span = Mathf.Max(1, lv.m_initialArea / 2);
+            int half = cells / 2, span = Mathf.Max(1, lv.m_initialArea / 2);
             var cols = new List<int>();
             for (int z = half - span; z <= half + span; z++)
                 for (int x = half - span; x <= half + span; x++)
@@ -391,7 +391,7 @@ namespace VoxelTerrain
 
         // Saves every floor holding tar - column, floor height and depth - as a compressed, versioned package
         // on the pit's ZDO
-        private static void Save(LiquidVolume lv, Levels4 st, int width)
+        private static void Save(LiquidVolume lv, PitLevels st, int width)
         {
             // LastSave and SaveDirty are set before writing, so if the write throws the pit isn't
             // retried until SaveInterval has passed or its tar moves again.
@@ -418,7 +418,7 @@ namespace VoxelTerrain
             _nview(lv).GetZDO().Set(SaveKey, Utils.Compress(z.GetArray()));
         }
 
-        private static bool Load(LiquidVolume lv, Levels4 st)
+        private static bool Load(LiquidVolume lv, PitLevels st)
         {
             var v = _nview(lv);
             byte[] bytes = v != null && v.IsValid() ? v.GetZDO().GetByteArray(SaveKey) : null;
@@ -483,7 +483,7 @@ namespace VoxelTerrain
         {
             lock (_blind)
                 if (_blind.Contains(__instance)) return false;
-            Levels4 st;
+            PitLevels st;
             lock (_shared) _shared.TryGetValue(__instance, out st);
             // Returning false skips the game's own UpdateLiquid in every case, blind or not. A pit
             // with no store just holds still.
@@ -499,7 +499,7 @@ namespace VoxelTerrain
         }
 
         // one pass of flow between every inner column and its neighbours in x and z
-        private static bool Flow(LiquidVolume lv, Levels4 st)
+        private static bool Flow(LiquidVolume lv, PitLevels st)
         {
             int width = lv.m_width + 1;
             float visc = lv.m_viscocity;
@@ -519,7 +519,7 @@ namespace VoxelTerrain
         // every floor of one column against every floor of the other: where they share at least 0.25 of open
         // height and either holds tar, the higher surface sheds towards the lower - no more than viscosity,
         // half the difference and what it holds allow, nor past the shared opening or the receiver's ceiling
-        private static bool Pair(Levels4 st, int a, int b, float visc)
+        private static bool Pair(PitLevels st, int a, int b, float visc)
         {
             bool moved = false;
             int na = st.Count[a], nb = st.Count[b];
@@ -564,7 +564,7 @@ namespace VoxelTerrain
         }
 
         // a floor's drawn surface: at least MinLiquid above the floor, kept 0.05 under its ceiling
-        private static float Top(Levels4 st, int n)
+        private static float Top(PitLevels st, int n)
         {
             float top = st.Floor[n] + Mathf.Max(MinLiquid, st.D[n]);
             float ceil = st.Ceil[n];
@@ -575,24 +575,24 @@ namespace VoxelTerrain
 
         private static void MeshPostfix(LiquidVolume __instance)
         {
-            Levels4 st;
+            PitLevels st;
             lock (_shared) _shared.TryGetValue(__instance, out st);
             if (st == null || !st.Read) return;
-            int nv = __instance.m_width;
-            int grid = nv + 1;
+            int cells = __instance.m_width;
+            int grid = cells + 1;
             if (_dv == null)
             {
                 _dv = new List<Vector3>(); _dn = new List<Vector3>(); _dc = new List<Color>();
                 _du = new List<Vector2>(); _dt = new List<int>();
             }
             _dv.Clear(); _dn.Clear(); _dc.Clear(); _du.Clear(); _dt.Clear();
-            var calc = _dv; var colors = _dc; var normals = _dn; var indexes = _dt; var uv = _du;
+            var vertices = _dv; var colors = _dc; var normals = _dn; var indexes = _dt; var uv = _du;
             float scale = __instance.m_scale;
-            float offset = nv * scale * -0.5f;
+            float offset = cells * scale * -0.5f;
             // per cell, the tar surfaces at its four corners (bit 0 of k steps x, bit 1 steps z), left out
             // where the tar is sealed under its ceiling
-            var lv = new float[64]; var ri = new int[64]; var rn = new int[64];
-            var eL = new float[4]; var eZ = new float[4];
+            var tops = new float[64]; var cornerOf = new int[64]; var rowOf = new int[64];
+            var cornerLevel = new float[4]; var cornerAlpha = new float[4];
             for (int cz = 0; cz < grid - 1; cz++)
                 for (int cx = 0; cx < grid - 1; cx++)
                 {
@@ -605,7 +605,7 @@ namespace VoxelTerrain
                             int n = i * K + j;
                             if (st.D[n] < Epsilon) continue;
                             if (st.Ceil[n] != float.MaxValue && st.Floor[n] + st.D[n] >= st.Ceil[n] - CeilGap) continue;
-                            lv[cnt] = Top(st, n); ri[cnt] = k; rn[cnt] = -1; cnt++;
+                            tops[cnt] = Top(st, n); cornerOf[cnt] = k; rowOf[cnt] = -1; cnt++;
                         }
                     }
                     if (cnt == 0) continue;
@@ -613,11 +613,11 @@ namespace VoxelTerrain
                     int rows = 0;
                     for (int a = 0; a < cnt; a++)
                     {
-                        if (rn[a] >= 0) continue;
+                        if (rowOf[a] >= 0) continue;
                         // Rows are grouped greedily against the first unassigned level, not
                         // chained, so two rows can lie closer than RowSplit to each other.
                         for (int b = a; b < cnt; b++)
-                            if (rn[b] < 0 && Mathf.Abs(lv[b] - lv[a]) <= RowSplit) rn[b] = rows;
+                            if (rowOf[b] < 0 && Mathf.Abs(tops[b] - tops[a]) <= RowSplit) rowOf[b] = rows;
                         rows++;
                     }
                     for (int rw = 0; rw < rows; rw++)
@@ -625,44 +625,45 @@ namespace VoxelTerrain
                         // each row is one quad: a corner holding the row takes its surface nearest the row's mean
                         // level, a corner without it sits transparent on its floor nearest that level
                         float level = 0f; int cn = 0;
-                        for (int k = 0; k < cnt; k++) if (rn[k] == rw) { level += lv[k]; cn++; }
+                        for (int k = 0; k < cnt; k++) if (rowOf[k] == rw) { level += tops[k]; cn++; }
                         level /= cn;
                         for (int k = 0; k < 4; k++)
                         {
                             int best = -1;
                             for (int j = 0; j < cnt; j++)
-                                if (rn[j] == rw && ri[j] == k &&
-                                    (best < 0 || Mathf.Abs(lv[j] - level) < Mathf.Abs(lv[best] - level))) best = j;
-                            if (best >= 0) { eL[k] = lv[best]; eZ[k] = 1f; continue; }
-                            eZ[k] = 0f;
+                                if (rowOf[j] == rw && cornerOf[j] == k &&
+                                    (best < 0 || Mathf.Abs(tops[j] - level) < Mathf.Abs(tops[best] - level))) best = j;
+                            if (best >= 0) { cornerLevel[k] = tops[best]; cornerAlpha[k] = 1f; continue; }
+                            cornerAlpha[k] = 0f;
                             int gi = (cz + (k >> 1)) * grid + cx + (k & 1);
                             // A corner without the row is placed on its floor nearest the level,
                             // searching from RowSplit below to 2.5 above. With no floor there it
                             // stays at the level. Its vertex alpha is 0, so the quad fades out
                             // toward it.
-                            float g = level, nearI = float.MaxValue;
+                            float g = level, bestD = float.MaxValue;
                             for (int j = 0; j < st.Count[gi]; j++)
                             {
                                 float f = st.Floor[gi * K + j];
                                 if (f < level - RowSplit || f > level + 2.5f) continue;
                                 float d = Mathf.Abs(f - level);
-                                if (d < nearI) { nearI = d; g = f; }
+                                if (d < bestD) { bestD = d; g = f; }
                             }
-                            eL[k] = g;
+                            cornerLevel[k] = g;
                         }
-                        int start = calc.Count;
+                        int start = vertices.Count;
                         for (int k = 0; k < 4; k++)
                         {
                             int xi = cx + (k & 1), zi = cz + (k >> 1);
-                            calc.Add(new Vector3(offset + xi * scale, eL[k], offset + zi * scale));
-                            colors.Add(new Color(1f, 1f, 1f, eZ[k]));
-                            uv.Add(new Vector2((float)xi / nv, (float)zi / nv));
+                            vertices.Add(new Vector3(offset + xi * scale, cornerLevel[k], offset + zi * scale));
+                            colors.Add(new Color(1f, 1f, 1f, cornerAlpha[k]));
+                            uv.Add(new Vector2((float)xi / cells, (float)zi / cells));
                         }
-                        // The x slope is (eL0 + eL2) - (eL1 + eL3), the left pair minus the right
+                        // The x slope is corners 0 + 2 minus corners 1 + 3, the left pair minus the right
                         // pair, and z works the same way. With every corner at the same height the
                         // normal is straight up.
-                        var by = new Vector3(eL[0] + eL[2] - eL[1] - eL[3], 0f, eL[0] + eL[1] - eL[2] - eL[3]);
-                        var normal = new Vector3(by.x * 0.5f / scale, 1f, by.z * 0.5f / scale).normalized;
+                        var slope = new Vector3(cornerLevel[0] + cornerLevel[2] - cornerLevel[1] - cornerLevel[3], 0f,
+                            cornerLevel[0] + cornerLevel[1] - cornerLevel[2] - cornerLevel[3]);
+                        var normal = new Vector3(slope.x * 0.5f / scale, 1f, slope.z * 0.5f / scale).normalized;
                         for (int k = 0; k < 4; k++) normals.Add(normal);
                         // Corner order is 0 = (x, z), 1 = (x+1, z), 2 = (x, z+1), 3 = (x+1, z+1).
                         // The triangles 0-2-1 and 1-2-3 keep that winding.
@@ -670,7 +671,7 @@ namespace VoxelTerrain
                         indexes.Add(start + 1); indexes.Add(start + 2); indexes.Add(start + 3);
                     }
                 }
-            var drawn = new Drawn4
+            var drawn = new PitDrawing
                 { V = _dv.ToArray(), N = _dn.ToArray(), C = _dc.ToArray(), U = _du.ToArray(), T = _dt.ToArray() };
             // Only the latest drawing per pit is kept, so a drawing that hasn't been taken up yet
             // is replaced.
@@ -686,7 +687,7 @@ namespace VoxelTerrain
         // Puts the surface MeshPostfix drew into the pit's mesh in place of the game's own
         private static bool PostBuildPrefix(LiquidVolume __instance)
         {
-            Drawn4 d;
+            PitDrawing d;
             lock (_drawn)
             {
                 // With no drawing ready, the game's own PostBuildMesh runs instead.
@@ -716,7 +717,7 @@ namespace VoxelTerrain
             try
             {
                 var lv = __instance;
-                Levels4 st;
+                PitLevels st;
                 if (!_levels.TryGetValue(lv, out st) || !st.Read) return;
                 int width = lv.m_width, w1 = width + 1;
                 var local = _toLocal(lv, p);
@@ -861,7 +862,7 @@ namespace VoxelTerrain
         // saves what's still unsaved, then forgets the pit
         private static void DestroyPostfix(LiquidVolume __instance)
         {
-            Levels4 st;
+            PitLevels st;
             if (_levels.TryGetValue(__instance, out st) && st.SaveDirty)
             {
                 var z = _nview(__instance);
@@ -882,7 +883,7 @@ namespace VoxelTerrain
         }
 
         // per column up to K floors, each with its ceiling and the tar depth on it
-        private sealed class Levels4
+        private sealed class PitLevels
         {
             /// <summary>
             /// Floor, Ceil and D are laid out as column * K + floor. Only the first Count[column]
@@ -905,7 +906,7 @@ namespace VoxelTerrain
             public readonly HashSet<int> Dirty = new HashSet<int>();
         }
 
-        private sealed class Drawn4
+        private sealed class PitDrawing
         {
             public Vector3[] V;
             public Vector3[] N;

@@ -131,7 +131,7 @@ namespace VoxelTerrain
             long bytes = (long)a.Length * ElemBytes;
             // Reserve first, then undo if over 48 MiB. This keeps the shared budget exact under
             // concurrent returns without a lock.
-            if (Interlocked.Add(ref PoolBudget.Kept, bytes) > 50331648L)
+            if (Interlocked.Add(ref PoolBudget.Kept, bytes) > PoolBudget.MaxBytes)
             {
                 Interlocked.Add(ref PoolBudget.Kept, -bytes);
                 Interlocked.Add(ref DroppedBytes, bytes);

@@ -17,7 +17,7 @@ namespace VoxelTerrain
         {
             NX = nx; NY = ny; NZ = nz;
             // Rounds up to whole bricks, e.g. nx = 33 gives 3 bricks.
-            BX = (nx + Mask) >> 4; BY = (ny + Mask) >> 4; BZ = (nz + Mask) >> 4;
+            BX = (nx + Mask) >> Shift; BY = (ny + Mask) >> Shift; BZ = (nz + Mask) >> Shift;
             _bricks = new sbyte[BX * BY * BZ][];
             _heights = heights; _y0 = y0; _cell = cell; _q = q;
         }
@@ -32,7 +32,7 @@ namespace VoxelTerrain
         {
             // Same brick layout as Brick(): index = (bz*BY + by)*BX + bx, so stepping by moves by
             // BX.
-            int b0 = (z >> 4) * BY * BX + (x >> 4);
+            int b0 = (z >> Shift) * BY * BX + (x >> Shift);
             for (int by = 0; by < BY; by++)
                 if (_bricks[b0 + by * BX] != null) return false;
             return true;

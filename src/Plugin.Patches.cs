@@ -736,9 +736,8 @@ public sealed partial class Plugin : BaseUnityPlugin
             if (hmap.IsCleared(point)) _giCleared++;
             _giVegSum += hmap.GetVegetationMask(point);
             if (biome == Heightmap.Biome.None) _giNoBiome++;
-            // Height above the water level, with 30 as the fallback, the same default as
-            // WaterLevel.
-            _giAltSum += point.y - (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f);
+            // Height above the water level.
+            _giAltSum += point.y - WaterLevel;
             return false;
         }
         return true;

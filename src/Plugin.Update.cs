@@ -755,7 +755,7 @@ namespace VoxelTerrain
                 // The cell's column and row plus 0.5, over 96 and 54, give the cell centre in
                 // viewport units from 0 to 1. Example: cell 2735 with ProbeW 96 is column 47, row
                 // 28, so x = 47.5/96 ≈ 0.49 and y = 28.5/54 ≈ 0.53.
-                float x = (_probeIndex % ProbeW + 0.5f) / 96f;
+                float x = (_probeIndex % ProbeW + 0.5f) / ProbeW;
                 float y = (_probeIndex / ProbeW + 0.5f) / 54f;
                 Ray ray = cam.ViewportPointToRay(new Vector3(x, y, 0f));
                 _visCmds.Add(new RaycastCommand(ray.origin, ray.direction, qp, 150f));

@@ -10,7 +10,7 @@ namespace VoxelTerrain
     // the marker again once a frame has passed without a call to Show().
     internal static class WallFx
     {
-        private static readonly LineRenderer[] _sq = new LineRenderer[3];
+        private static readonly LineRenderer[] _sq = new LineRenderer[Squares];
         private static LineRenderer _line;
         private static GameObject _root;
         private static Material _mat;

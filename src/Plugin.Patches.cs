@@ -23,8 +23,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // The provisional-ground recheck is throttled: twice a second, not per
         // zone per frame while it waits for the game.
         bool recheck = _provisional.Count > 0 && Time.unscaledTime >= _nextProvisionalCheck;
-        if (recheck) _nextProvisionalCheck =
-            Time.unscaledTime + 0.5f;
+        if (recheck) _nextProvisionalCheck = Time.unscaledTime + 0.5f;
         foreach (VoxelZone zone in _zones.Values)
         {
             // A zone with no ground under it yet: give it the game's heightmap
@@ -60,24 +59,24 @@ public sealed partial class Plugin : BaseUnityPlugin
                 long evalT0 = ScanT();
                 try
                 {
-                OwnZone final = OwnZoneReady(zone.Zone);
-                // The zone stays in _provisional and is compared again on a later recheck. The
-                // finally block still records the timing for this pass.
-                if (final == null) continue;  // the game's bare ground, not levelled
-                // Removed before comparing, so each provisional zone is compared at most once.
-                _provisional.Remove(zone.Zone);
-                float[] settled = final.Heights;
-                float maxDiff = 0f;
-                // Bounded by both arrays, so a size mismatch compares only the common prefix.
-                for (int k = 0; k < settled.Length && k < provisional.Length; k++)
-                    maxDiff = Mathf.Max(maxDiff, Mathf.Abs(settled[k] - provisional[k]));
-                // A rebuild swaps the whole mesh and collider, which reads as the
-                // ground jumping under the player: only worth it for a real
-                // difference.
-                if (maxDiff > 0.01f) _rebuild.Add(zone.Zone);
-                Log.LogInfo($"Voxel zone {zone.Zone.x},{zone.Zone.y}: the game loaded it - "
-                    + "location levelling " + (maxDiff > 0.01f
-                        ? $"changes the ground by up to {maxDiff:0.00} m, rebuilt" : "matches, kept"));
+                    OwnZone final = OwnZoneReady(zone.Zone);
+                    // The zone stays in _provisional and is compared again on a later recheck. The
+                    // finally block still records the timing for this pass.
+                    if (final == null) continue;  // the game's bare ground, not levelled
+                    // Removed before comparing, so each provisional zone is compared at most once.
+                    _provisional.Remove(zone.Zone);
+                    float[] settled = final.Heights;
+                    float maxDiff = 0f;
+                    // Bounded by both arrays, so a size mismatch compares only the common prefix.
+                    for (int k = 0; k < settled.Length && k < provisional.Length; k++)
+                        maxDiff = Mathf.Max(maxDiff, Mathf.Abs(settled[k] - provisional[k]));
+                    // A rebuild swaps the whole mesh and collider, which reads as the
+                    // ground jumping under the player: only worth it for a real
+                    // difference.
+                    if (maxDiff > 0.01f) _rebuild.Add(zone.Zone);
+                    Log.LogInfo($"Voxel zone {zone.Zone.x},{zone.Zone.y}: the game loaded it - "
+                        + "location levelling " + (maxDiff > 0.01f
+                            ? $"changes the ground by up to {maxDiff:0.00} m, rebuilt" : "matches, kept"));
                 }
                 finally { AttachAdd(4, evalT0); }
             }
@@ -193,7 +192,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         long createT = ScanT();
         try
         {
-        return CreateZoneInner(id, hm, topMat, provisional);
+            return CreateZoneInner(id, hm, topMat, provisional);
         }
         finally { ScanAdd(3, createT); }
     }
@@ -328,7 +327,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             var t = sh.GetPropertyType(i);
             if (t == ShaderPropertyType.Float || t == ShaderPropertyType.Range)
                 sb.Append('=').Append(m.GetFloat(pn).ToString("0.###",
-                    System.Globalization.CultureInfo.InvariantCulture));
+                    CultureInfo.InvariantCulture));
         }
         return sb.ToString();
     }
@@ -403,7 +402,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             Say($"Zone {id.x},{id.y}: digs removed"
                 + (_worldMode ? " (rebuilt fresh)." : ", back to normal terrain."));
         }
-        else Say($"No digs in this zone.");
+        else Say("No digs in this zone.");
         _nextScan = 0f;
     }
 
@@ -916,24 +915,23 @@ public sealed partial class Plugin : BaseUnityPlugin
             Hurry(pos);
             return;
         }
-        Plugin plugin = this;
         Log.LogInfo($"Terrain op at {pos} in voxel zone: level {modifier.m_level} "
             + $"(r {modifier.m_levelRadius}, offset {modifier.m_levelOffset}), raise {modifier.m_raise} "
             + $"(delta {modifier.m_raiseDelta}), smooth {modifier.m_smooth} "
             + $"(r {modifier.m_smoothRadius}, power {modifier.m_smoothPower})");
         // Characters are protected before the edits are recorded.
-        plugin.ProtectCharacters(zone, pos, 8f);
+        ProtectCharacters(zone, pos, 8f);
         if (modifier.m_level)
-            plugin.Record(zone, VoxelEdit.Level(pos + Vector3.up * modifier.m_levelOffset, modifier.m_levelRadius, modifier.m_square));
+            Record(zone, VoxelEdit.Level(pos + Vector3.up * modifier.m_levelOffset, modifier.m_levelRadius, modifier.m_square));
         if (modifier.m_raise && modifier.m_raiseDelta != 0f)
-            plugin.Record(zone, VoxelEdit.Raise(pos, modifier.m_raiseRadius, modifier.m_raiseDelta, modifier.m_raisePower, modifier.m_square));
+            Record(zone, VoxelEdit.Raise(pos, modifier.m_raiseRadius, modifier.m_raiseDelta, modifier.m_raisePower, modifier.m_square));
         if (modifier.m_smooth)
         {
             Vector3 center = pos + Vector3.up * modifier.m_levelOffset;
             // The smoothing centre's height is replaced by one computed from the zone itself, not
             // the op's own height.
             center.y = zone.SmoothTarget(center, modifier.m_smoothRadius, modifier.m_smoothPower);
-            plugin.Record(zone, VoxelEdit.SmoothTo(center, modifier.m_smoothRadius, modifier.m_smoothPower));
+            Record(zone, VoxelEdit.SmoothTo(center, modifier.m_smoothRadius, modifier.m_smoothPower));
         }
         // Protect is emptied once this stroke's edits are recorded, so it does not carry into the
         // next stroke.

@@ -207,8 +207,8 @@ namespace VoxelTerrain
                 openDig.Value = 1000f; // #voxte34: 0.27.6's former default, existing configs move too
             // OpenDigDepth is copied out once here and then kept in step by SettingChanged, so a
             // change in the config manager applies without a restart.
-            VoxelZone.OpenDigDepth =openDig.Value;
-            openDig.SettingChanged += (_, __) =>VoxelZone.OpenDigDepth = openDig.Value;
+            VoxelZone.OpenDigDepth = openDig.Value;
+            openDig.SettingChanged += (_, __) => VoxelZone.OpenDigDepth = openDig.Value;
             var meshThreads = Config.Bind("Voxels", "MeshThreads", 0,
                 new ConfigDescription("Voxel meshing jobs running at once on worker threads. 0 = half the CPU threads (leaves the rest to the game's main thread and Unity's own workers). More = zones mesh faster while flying, but the game can stutter.",
                     new AcceptableValueRange<int>(0, 64)));

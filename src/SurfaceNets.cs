@@ -97,7 +97,7 @@ namespace VoxelTerrain
             // Result is in 0..1: 24 hash bits divided by 16777215.
             int h = x * 73856093 ^ y * 19349663 ^ z * 83492791;
             h = (h ^ (int)((uint)h >> 13)) * 1540483477;
-            return (float)(((uint)(h ^ (int)((uint)h >> 15))) & 0xFFFFFF) / 16777215f;
+            return (((uint)(h ^ (int)((uint)h >> 15))) & 0xFFFFFF) / 16777215f;
         }
 
         /// <summary>Geometry finished by a mesher, ready for upload. Instances are
@@ -187,7 +187,7 @@ namespace VoxelTerrain
             topMap.Clear(); wallMap.Clear(); dirtMap.Clear(); colMap.Clear();
             // Each cell yields one shared vertex per section, so quads in the same section are
             // welded. UV and color depend on x and z only.
-            System.Func<int, int> Top = delegate (int ci)
+            Func<int, int> Top = delegate (int ci)
             {
                 int at;
                 if (topMap.TryGetValue(ci, out at)) return at;
@@ -200,7 +200,7 @@ namespace VoxelTerrain
                 topMap[ci] = at;
                 return at;
             };
-            System.Func<int, int> Wall = delegate (int ci)
+            Func<int, int> Wall = delegate (int ci)
             {
                 int at;
                 if (wallMap.TryGetValue(ci, out at)) return at;
@@ -216,7 +216,7 @@ namespace VoxelTerrain
                 wallMap[ci] = at;
                 return at;
             };
-            System.Func<int, int> Dirt = delegate (int ci)
+            Func<int, int> Dirt = delegate (int ci)
             {
                 int at;
                 if (dirtMap.TryGetValue(ci, out at)) return at;
@@ -232,7 +232,7 @@ namespace VoxelTerrain
             // Collision gets its own welded vertex set.
             Vector3 colMin = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), colMax = -colMin;
             // Also tracks the bounds, since every vertex of any section passes through here.
-            System.Func<int, int> Col = delegate (int ci)
+            Func<int, int> Col = delegate (int ci)
             {
                 int at;
                 if (colMap.TryGetValue(ci, out at)) return at;

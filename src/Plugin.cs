@@ -184,7 +184,7 @@ namespace VoxelTerrain
             // other user value is kept. Approximately guards against float noise in the parsed
             // config.
             if (Mathf.Approximately(_depthBelow.Value, 24f))
-                _depthBelow.Value = 100f; // #voxte19: deep-cave default, existing configs move too
+                _depthBelow.Value = 100f; // deep-cave default, existing configs move too
             _heightAbove = Config.Bind("Voxels", "HeightAboveSurface", 8f,
                 "Air kept above the highest surface point (m).");
             _loadDistance = Config.Bind("Voxels", "LoadDistance", 160f,
@@ -204,7 +204,7 @@ namespace VoxelTerrain
             // Exact float compare: only a saved 6 moves to 1000. A value such as 6.0001 stays as
             // the user set it.
             if (openDig.Value == 6f)
-                openDig.Value = 1000f; // #voxte34: 0.27.6's former default, existing configs move too
+                openDig.Value = 1000f; // 0.27.6's former default, existing configs move too
             // OpenDigDepth is copied out once here and then kept in step by SettingChanged, so a
             // change in the config manager applies without a restart.
             VoxelZone.OpenDigDepth = openDig.Value;
@@ -227,7 +227,7 @@ namespace VoxelTerrain
             _activeDistance = Config.Bind("Voxels", "ActiveDistance", 96f,
                 new ConfigDescription("World mode: untouched zones become voxel terrain when you come this close to them (m from the zone edge), sooner in the direction you move; farther away the game's own terrain (looks the same) is drawn. Lower = less memory on weak PCs, but moving fast you can reach a zone before it's voxel.",
                     new AcceptableValueRange<float>(10f, 160f)));
-            // #voxte9: new default; existing configs move to it too (the old value was 40)
+            // New default; existing configs move to it too (the old value was 40)
             if (Mathf.Approximately(_activeDistance.Value, 40f))
                 _activeDistance.Value = 96f;
             // stamina per strike; -1 keeps vanilla behaviour

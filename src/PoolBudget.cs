@@ -1,6 +1,6 @@
 namespace VoxelTerrain
 {
-    // Placed-object budget.
+    // The byte budget the array pools share.
     internal static class PoolBudget
     {
         /// <summary>
@@ -8,7 +8,7 @@ namespace VoxelTerrain
         /// </summary>
         public const long MaxBytes = 48L << 20;
 
-        // Copies made this session.
+        // Bytes the array pools keep now.
         public static long Kept;
     }
 }

@@ -630,17 +630,17 @@ public class JobTests
     /// (sender, target, method, data).</summary>
     sealed class Wire
     {
-        readonly NetworkStream _s;
+        readonly NetworkStream _stream;
         readonly List<(string Method, byte[] Frame)> _got = new List<(string, byte[])>();
 
         public Wire(TcpClient socket)
         {
-            _s = socket.GetStream();
+            _stream = socket.GetStream();
             new Thread(() =>
             {
                 try
                 {
-                    var r = new BinaryReader(_s);
+                    var r = new BinaryReader(_stream);
                     while (true)
                     {
                         byte[] f = r.ReadBytes(r.ReadInt32());
@@ -670,8 +670,8 @@ public class JobTests
 
         void Send(byte[] frame)
         {
-            _s.Write(BitConverter.GetBytes(frame.Length));
-            _s.Write(frame);
+            _stream.Write(BitConverter.GetBytes(frame.Length));
+            _stream.Write(frame);
         }
 
         public void Hello(long uid, string world)
@@ -695,7 +695,7 @@ public class JobTests
         public void Relay(byte[] frame)
         {
             byte[] f = (byte[])frame.Clone();
-            BitConverter.GetBytes(0L).CopyTo(f, 8);
+            BitConverter.GetBytes(ZRoutedRpc.Everybody).CopyTo(f, 8);
             Send(f);
         }
     }

@@ -362,6 +362,7 @@ public class JobTests
         Host.Frames(10);
         StandInWorld.Create(world, true, new Vector3(10f, 0f, 10f));
         Assert.True(Host.Until(() => TarFix.Status().Contains("loaded from their own save 1") && Settled(ZoneOf(at)), 10f));
+        Host.Frames(30);
         Assert.InRange(Depth(), dug - 0.2f, dug + 0.2f);
         // The game flows its pits on a worker thread while the main thread reads their columns again:
         // a second dig is read while the tar flows into it, and no tar is lost or made.
